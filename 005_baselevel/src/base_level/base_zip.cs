@@ -74,7 +74,7 @@ namespace base_level
 
 		    FileSystemScanner scanner = new FileSystemScanner(base_zip.WildcardToRegex(directoryFilter));
 		    scanner.ProcessFile = new ProcessFileHandler(this.ProcessFile);
-		    scanner.ProcessDirectory = new ProcessDirectoryHandler(this.ProcessDirectory);
+		    scanner.ProcessDirectory += this.ProcessDirectory;
 		    scanner.Scan(sourceDirectory, recursive_);
 
 		    // Nothing queued since BeginUpdate reaches the archive until this call.
@@ -169,7 +169,7 @@ namespace base_level
       StringBuilder sb = new StringBuilder();
 
       StringWriter sw = new StringWriter(sb);
-      JsonWriter jw = new JsonWriter(sw);
+      JsonWriter jw = new JsonTextWriter(sw);
       jw.Formatting = Formatting.Indented;
 
       jw.WriteStartObject();

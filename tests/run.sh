@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# 构建全部部分并运行测试；最后一行为 “N passed, N failed”
+set -uo pipefail
+cd "$(dirname "$0")/.."
+export MONO_IOMAP=all
+dotnet build LccUpdate.slnx -nologo -v q || exit 1
+out=$(mktemp -d)
+mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/Tests.dll -parallel none -xml "$out/result.xml"
+python3 - "$out/result.xml" <<'PY'
+import sys, xml.etree.ElementTree as E
+a = E.parse(sys.argv[1]).getroot().find('assembly')
+print(f"{a.get('passed')} passed, {int(a.get('failed')) + int(a.get('errors', 0))} failed")
+sys.exit(1 if int(a.get('failed')) + int(a.get('errors', 0)) or a.get('passed') == '0' else 0)
+PY
