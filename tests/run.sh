@@ -5,6 +5,11 @@ cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 dotnet build LccUpdate.slnx -nologo -v q || exit 1
 out=$(mktemp -d)
+# 测试所需的替身：SQL Server（14330）
+mono stubs/SqlServer/bin/Debug/SqlServer.exe 14330 "$out/sql" > "$out/sqlserver.log" 2>&1 &
+pids=$!
+trap 'kill $pids 2>/dev/null' EXIT
+sleep 1
 mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/Tests.dll -parallel none -xml "$out/result.xml"
 python3 - "$out/result.xml" <<'PY'
 import sys, xml.etree.ElementTree as E
