@@ -28,6 +28,7 @@ namespace Tests
         [Fact]
         public void SqlText()
         {
+            Database.ExecuteNonQuery("delete from item where id > 100");
             Assert.Equal(2, Database.ExecuteNonQuery("insert into item(id, name) values (101, 'a'), (102, 'b')"));
             Assert.Equal(2, Convert.ToInt32(Database.ExecuteScalar("select count(*) from item where id > 100")));
             DataTable dt = Database.ExecuteDataTable("select id, name from item where id > 100 order by id");
