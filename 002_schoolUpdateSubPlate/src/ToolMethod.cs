@@ -107,7 +107,7 @@ namespace schoolUpdateSubPlate
             get
             {
                 string szWebSitePath = "";
-                string szPhyPath =PathApplicationPhyFull;
+                string szPhyPath =PathApplicationPhyFull.Replace('/', '\\');
                 if (szPhyPath.Split('\\').Length > 2)
                 {
                     string szParPath = szPhyPath.Substring(0, szPhyPath.LastIndexOf('\\'));

@@ -104,8 +104,8 @@ namespace schoolUpdateSubPlate.Sys
                         aSet.HRef = "LccSet.aspx?RD=" + RD;
                         imgSafe.Src = "images/0_22.png";
                         aSafe.HRef = "LccUpdateSafe.aspx?RD=" + RD;
-                        imgSafe.Src = "images/0_24.png";
-                        aSafe.HRef = "LccUpdate4.aspx?RD=" + RD;
+                        img1.Src = "images/0_24.png";
+                        a.HRef = "LccUpdate4.aspx?RD=" + RD;
 
                         int errorid = LccMethod.LicenceErrorID;
                         if (errorid == 1 || errorid == 3)

@@ -100,5 +100,12 @@ namespace schoolUpdateSubPlate.Sys
                 lbUpdate4Msg.Text = "设置失败！" + sErrorMsg;
             }
         }
+
+        protected void lbnLogout_Click(object sender, EventArgs e)
+        {
+            LccMethod.AssignUser_Logout();
+            Random r = new Random();
+            Response.Redirect("LccLogin.aspx?RD=" + r.Next(1000000, 9999999));
+        }
     }
 }

@@ -32,7 +32,7 @@ namespace schoolUpdateSubPlate.Sys
             {
                 BackUpDirectory = Request.QueryString["BD"].ToString();
             }
-            string[] s=Server.MapPath("../").Split(new char[]{'\\'});
+            string[] s=Server.MapPath("../").Split(new char[]{'\\','/'});
             for(int i=0;i<s.Length-2;i++)
             {
                 BackUpPath += s[i] + "\\";
@@ -254,9 +254,9 @@ namespace schoolUpdateSubPlate.Sys
         {
             try
             {
-                string b = Path.GetFullPath(basePath);
+                string b = Path.GetFullPath(basePath).Replace('/', '\\');
                 if (!b.EndsWith("\\")) b += "\\";
-                string p = Path.GetFullPath(path);
+                string p = Path.GetFullPath(path).Replace('/', '\\');
                 if (!p.EndsWith("\\")) p += "\\";
                 return p.StartsWith(b, StringComparison.OrdinalIgnoreCase);
             }
