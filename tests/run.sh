@@ -5,11 +5,10 @@ cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 dotnet build LccUpdate.slnx -nologo -v q || exit 1
 out=$(mktemp -d)
-# 测试所需的替身：SQL Server（14330）
-mono stubs/SqlServer/bin/Debug/SqlServer.exe 14330 "$out/sql" > "$out/sqlserver.log" 2>&1 &
-pids=$!
-trap 'kill $pids 2>/dev/null' EXIT
-sleep 1
+# 测试所需的服务：在自己的根目录上启动网站与替身（SQL Server 14330、厂商 18080、网站 8088）
+export LCC_SRC=$(pwd) LCC_ROOT="$out/root" LCC_PACKAGES="$out/packages" LCC_SITE=http://127.0.0.1:8088
+trap 'bash scripts/site.sh stop "$LCC_ROOT"' EXIT
+bash scripts/site.sh start "$LCC_ROOT" "$LCC_PACKAGES" || exit 1
 mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/Tests.dll -parallel none -xml "$out/result.xml"
 python3 - "$out/result.xml" <<'PY'
 import sys, xml.etree.ElementTree as E
