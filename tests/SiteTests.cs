@@ -129,6 +129,7 @@ namespace Tests
             Assert.Matches("id=\"hdState\"[^>]*value=\"1\"|value=\"1\"[^>]*id=\"hdState\"", after);
             Assert.True(Directory.Exists(Path.Combine(Root, "BackUp", task)));
             Assert.Contains("BackupDir=\"" + task + "\"", File.ReadAllText(Path.Combine(Root, "WebSite", "Sys", "LccUpdateLog.config")));
+            Directory.Delete(Path.Combine(Root, "BackUp", task));
             // 跳出 BackUp 的任务名被拒绝
             after = PostBack("/Sys/LccUpdateBase.aspx", page, "ddlVersion=3&hdBD=..%2F..%2Fx&btnDownAndDO.x=1&btnDownAndDO.y=1");
             Assert.Matches("id=\"hdState\"[^>]*value=\"0\"|value=\"0\"[^>]*id=\"hdState\"", after);

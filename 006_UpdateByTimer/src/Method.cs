@@ -18,7 +18,7 @@ namespace UpdateByTimer
         //获取当前站点目录
         public static void GetCurrentPath()
         {	
-			ExecutePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+			ExecutePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location).Replace('/', '\\');
             string[] siteString = ExecutePath.Split('\\');
             if (siteString.Length > 2)
             {
@@ -41,10 +41,10 @@ namespace UpdateByTimer
             try
             {
                 //判断目录是否存在
-                if (Directory.Exists(WebSitePath + "\\Backup\\"))
+                if (Directory.Exists(WebSitePath + "\\BackUp\\"))
                 {
                     //获取最老的未安装备份文件夹
-                    DirectoryInfo di = new DirectoryInfo(WebSitePath + "\\Backup\\");
+                    DirectoryInfo di = new DirectoryInfo(WebSitePath + "\\BackUp\\");
                     DirectoryInfo[] BackDirs = di.GetDirectories("????????.*.*.*.????.0", SearchOption.TopDirectoryOnly);
                     //退出
                     if (BackDirs.Length > 0)
@@ -52,7 +52,7 @@ namespace UpdateByTimer
                         Array.Sort(BackDirs, (x, y) => { return x.CreationTime.CompareTo(y.CreationTime); });
 
                         //找到最旧的升级文件夹
-                        string UpdateFullDir = BackDirs[0].FullName;
+                        string UpdateFullDir = BackDirs[0].FullName.Replace('/', '\\');
                         UpdateFullDir = UpdateFullDir.Substring(0, UpdateFullDir.LastIndexOf(".0")) + ".1";
                         BackDirs[0].MoveTo(UpdateFullDir);   //按时间顺序排序，第一个最旧。将升级文件夹修改属性
                         UpdateDir = UpdateFullDir.Substring(UpdateFullDir.LastIndexOf('\\') + 1);
