@@ -122,7 +122,7 @@ namespace priviTec
             OnProcessStep("解压文件... " + Path.GetFileName(zipFile));
 
             base_zip zipObj = new base_zip();
-            zipObj.Extract(zipFile, unzipPath);
+            zipObj.Extract(zipFile, unzipPath, unzipPath + "\\");
         }
 
         /// <summary>//执行脚本文件
