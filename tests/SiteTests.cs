@@ -168,7 +168,7 @@ namespace Tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "DownLog.txt"), "下载成功\r\n");
             File.WriteAllText(Path.Combine(dir, "UnZipLog.txt"), "100 WebSite/a.txt(2024)\r\nAllCount=1\r\n");
-            File.WriteAllText(Path.Combine(dir, "ClearLog.txt"), "\r\n");
+            File.WriteAllText(Path.Combine(dir, "ClearLog.txt"), "\n");
             string page = Get("/Sys/UpdateInfo.aspx?BD=20240101.5.2.7.info.0");
             Assert.StartsWith("下载成功", Span(page, "lbDown"));
             Assert.StartsWith("共1个文件", Span(page, "lbUnZip"));

@@ -20,6 +20,7 @@ namespace Stubs.SqlCmd
             string v;
             string script = a.TryGetValue("-i", out v) ? File.ReadAllText(v) : Console.In.ReadToEnd();
             TextWriter output = a.TryGetValue("-o", out v) ? new StreamWriter(v, false, new UTF8Encoding(false)) : Console.Out;
+            output.NewLine = "\r\n";
 
             SqlConnectionStringBuilder cs = new SqlConnectionStringBuilder();
             cs.DataSource = a.TryGetValue("-s", out v) ? v : "127.0.0.1";
@@ -75,7 +76,7 @@ namespace Stubs.SqlCmd
                 using (SqlCommand cmd = new SqlCommand(batch, conn))
                 {
                     cmd.CommandTimeout = 0;
-                    cmd.StatementCompleted += (s, e) => output.WriteLine("\n(" + e.RecordCount + " rows affected)");
+                    cmd.StatementCompleted += (s, e) => output.WriteLine(output.NewLine + "(" + e.RecordCount + " rows affected)");
                     using (SqlDataReader r = cmd.ExecuteReader())
                     {
                         do
@@ -106,7 +107,7 @@ namespace Stubs.SqlCmd
         static void Print(SqlException e, TextWriter output)
         {
             foreach (SqlError err in e.Errors)
-                output.WriteLine("Msg " + err.Number + ", Level " + err.Class + ", State " + err.State + ", Server " + err.Server + ", Line " + err.LineNumber + "\n" + err.Message);
+                output.WriteLine("Msg " + err.Number + ", Level " + err.Class + ", State " + err.State + ", Server " + err.Server + ", Line " + err.LineNumber + output.NewLine + err.Message);
         }
     }
 }

@@ -232,7 +232,7 @@ namespace schoolUpdateSubPlate.Sys
                 using (FileStream file = new FileStream(s2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     StreamReader sr = new StreamReader(file);
-                    s = sr.ReadToEnd().Replace("\r\n","");
+                    s = sr.ReadToEnd().Replace("\r\n","").Replace("\n","");
                     sr.Close();
                 }
                 if (s.Length > 0) s = Txt2Html(s);
