@@ -121,7 +121,12 @@ namespace Tests
             string plain = Path.Combine(NewDir("out"), "plain.zip");
             Assert.Equal(base_zip.CompressResult.Success, new base_zip().CompressWithoutPassword(dir, plain));
             Assert.False(Directory.Exists(dir));
-            using (ZipFile z = new ZipFile(plain)) Assert.False(z[0].IsCrypted);
+            using (ZipFile z = new ZipFile(plain))
+                foreach (ZipEntry e in z)
+                {
+                    Assert.False(e.IsCrypted);
+                    Assert.StartsWith(Path.GetFileName(dir) + "/", e.Name);
+                }
             Assert.Equal(base_zip.CompressResult.UnExistDir, new base_zip().CompressWithoutPassword(dir, plain));
         }
 

@@ -759,8 +759,8 @@ namespace base_level
 		/// </summary>
 		public CompressResult CompressWithoutPassword(string SourceDir,string Target)
 		{
-			SourceDir.Replace("/","\\");
-			SourceDir.Replace(@"\\",@"\");
+			SourceDir = SourceDir.Replace("/","\\");
+			SourceDir = SourceDir.Replace(@"\\",@"\");
 			string DirName = SourceDir.TrimEnd(new char[] { '\\' });
 
 			if (!Directory.Exists(SourceDir))
