@@ -33,8 +33,7 @@ cp 002_schoolUpdateSubPlate/src/Web.config 003_BaseGlobal/src/Global.asax "$site
 cp -r 003_BaseGlobal/src/GTool "$site/"
 mkdir -p "$site/Sys" && cp -r 002_schoolUpdateSubPlate/src/Sys/*.aspx 002_schoolUpdateSubPlate/src/Sys/*.xslt 002_schoolUpdateSubPlate/src/Sys/*.css 002_schoolUpdateSubPlate/src/Sys/images "$site/Sys/"
 cp 002_schoolUpdateSubPlate/bin/Debug/*.dll 003_BaseGlobal/bin/Debug/BaseGlobal.dll stubs/BasePlate/bin/Debug/BasePlate.dll "$site/bin/"
-sed -i "s/127.0.0.1,14330/127.0.0.1,$SQL_PORT/; s#127.0.0.1:18080#127.0.0.1:$VENDOR_PORT#" "$site/Web.config"
-sed -i "s/127.0.0.1,14330/127.0.0.1,$SQL_PORT/g" "$site/Web.config"
+sed -i "s/127.0.0.1,14330/127.0.0.1,$SQL_PORT/g; s#127.0.0.1:18080#127.0.0.1:$VENDOR_PORT#" "$site/Web.config"
 cp stubs/SqlCmd/bin/Debug/SQLCMD.exe "$root/Exec/SQLCMD/x64/SQLCMD.EXE"
 
 export MONO_IOMAP=all
@@ -71,7 +70,8 @@ CONF
 mkdir -p "$state/tmp"
 nginx -c "$state/nginx.conf" -p "$state"
 for i in $(seq 1 60); do
-    curl -s -o /dev/null "http://127.0.0.1:$SITE_PORT/GTool/AntiLeech.aspx" && break
+    curl -sf -o /dev/null "http://127.0.0.1:$SITE_PORT/GTool/AntiLeech.aspx" && break
     sleep 1
 done
+curl -sf -o /dev/null "http://127.0.0.1:$SITE_PORT/GTool/AntiLeech.aspx" || { echo "the site did not start: see $state/*.log"; exit 1; }
 echo "site: http://127.0.0.1:$SITE_PORT/Sys/LccLogin.aspx (root $root)"
