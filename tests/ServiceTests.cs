@@ -48,10 +48,12 @@ namespace Tests
             string site = Path.Combine(SiteTests.Root, "WebSite");
             File.WriteAllText(Path.Combine(site, "svc.txt"), "old");
             File.SetLastWriteTime(Path.Combine(site, "svc.txt"), new DateTime(2020, 1, 1));
-            Fixtures.Put("5.教务", "21.服务测试.zip", Fixtures.Build("svc", "create table svc_t(id int); insert into svc_t values (21);"));
+            byte[] package = Fixtures.Build("svc", "create table svc_t(id int); insert into svc_t values (21);");
+            Fixtures.Put("5.教务", "21.服务测试.zip", package);
 
             string dir = Run("5.21.7");
             Assert.Contains("下载成功", Log(dir, "DownLog.txt"));
+            Assert.Equal(package, File.ReadAllBytes(Path.Combine(dir, "target.zip")));
             Assert.Contains("AllCount=6", Log(dir, "UnZipLog.txt"));
             Assert.Contains("系统上线成功", Log(dir, "UnZipLog.txt"));
             Assert.True(File.Exists(Path.Combine(dir, "BakLog.txt")));
