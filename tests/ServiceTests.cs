@@ -76,7 +76,7 @@ namespace Tests
                 Assert.Equal(21, Convert.ToInt32(new SqlCommand("select max(id) from svc_t", c).ExecuteScalar()));
             }
             string info = SiteTests.Get("/Sys/UpdateInfo.aspx?BD=" + Path.GetFileName(dir).Replace(".1", ".0"));
-            Assert.Matches("id=\"hdIsOver\"[^>]*value=\"1\"|value=\"1\"[^>]*id=\"hdIsOver\"", info);
+            Assert.Equal("1", SiteTests.Hidden(info, "hdIsOver"));
         }
     
         [Fact]

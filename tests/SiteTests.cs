@@ -57,6 +57,13 @@ namespace Tests
                 return r.StatusCode == HttpStatusCode.Found ? "redirect:" + r.Headers["Location"] + "|" + r.Headers["Set-Cookie"] : sr.ReadToEnd();
         }
 
+        /// <summary>一个 input 的 value（属性顺序不限）</summary>
+        internal static string Hidden(string html, string id)
+        {
+            Match m = Regex.Match(html, "<input[^>]*id=\"" + id + "\"[^>]*>");
+            return m.Success ? Regex.Match(m.Value, "value=\"([^\"]*)\"").Groups[1].Value : null;
+        }
+
         internal static string Span(string html, string id)
         {
             Match m = Regex.Match(html, "id=\"" + id + "\"[^>]*>([^<]*)<");
@@ -126,13 +133,13 @@ namespace Tests
 
             string task = DateTime.Now.ToString("yyyyMMdd") + ".1.3.-1." + Guid.NewGuid().ToString("N").Substring(0, 4) + ".0";
             string after = PostBack("/Sys/LccUpdateBase.aspx", page, "ddlVersion=3&hdBD=" + task + "&btnDownAndDO.x=1&btnDownAndDO.y=1");
-            Assert.Matches("id=\"hdState\"[^>]*value=\"1\"|value=\"1\"[^>]*id=\"hdState\"", after);
+            Assert.Equal("1", Hidden(after, "hdState"));
             Assert.True(Directory.Exists(Path.Combine(Root, "BackUp", task)));
             Assert.Contains("BackupDir=\"" + task + "\"", File.ReadAllText(Path.Combine(Root, "WebSite", "Sys", "LccUpdateLog.config")));
             Directory.Delete(Path.Combine(Root, "BackUp", task));
             // 跳出 BackUp 的任务名被拒绝
             after = PostBack("/Sys/LccUpdateBase.aspx", page, "ddlVersion=3&hdBD=..%2F..%2Fx&btnDownAndDO.x=1&btnDownAndDO.y=1");
-            Assert.Matches("id=\"hdState\"[^>]*value=\"0\"|value=\"0\"[^>]*id=\"hdState\"", after);
+            Assert.Equal("0", Hidden(after, "hdState"));
         }
 
         [Fact]
@@ -173,7 +180,7 @@ namespace Tests
             Assert.StartsWith("下载成功", Span(page, "lbDown"));
             Assert.StartsWith("共1个文件", Span(page, "lbUnZip"));
             Assert.Equal("文件整理完成", Span(page, "lbClear"));
-            Assert.Matches("id=\"hdIsOver\"[^>]*value=\"1\"|value=\"1\"[^>]*id=\"hdIsOver\"", page);
+            Assert.Equal("1", Hidden(page, "hdIsOver"));
 
             Assert.Contains("对不起，找不到指定的更新目录！", Get("/Sys/UpdateInfo.aspx?BD=20240101.9.9.9.none.0"));
         }

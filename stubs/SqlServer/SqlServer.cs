@@ -572,10 +572,11 @@ namespace Stubs.SqlServer
             if (declared == null) throw new SqlError(2812, "Could not find stored procedure '" + name + "'.");
             Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             foreach (ProcParam p in declared) values[p.Name] = null;
+            string[] keys = new string[args.Count];
             for (int i = 0; i < args.Count; i++)
             {
-                string key = args[i].Name.Length > 0 ? args[i].Name : i < declared.Count ? declared[i].Name : "@" + i;
-                values[key] = args[i].Value;
+                keys[i] = args[i].Name.Length > 0 ? args[i].Name : i < declared.Count ? declared[i].Name : "@" + i;
+                values[keys[i]] = args[i].Value;
             }
             Match block = Regex.Match(body, @"^\s*BEGIN\b(?<inner>.*)\bEND\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (block.Success) body = block.Groups["inner"].Value;
@@ -594,9 +595,8 @@ namespace Stubs.SqlServer
             }
             for (int i = 0; i < args.Count; i++)
             {
-                string key = args[i].Name.Length > 0 ? args[i].Name : i < declared.Count ? declared[i].Name : "@" + i;
                 object v;
-                if (values.TryGetValue(key, out v)) args[i].Value = v;
+                if (values.TryGetValue(keys[i], out v)) args[i].Value = v;
             }
             return status;
         }

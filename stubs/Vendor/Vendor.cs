@@ -96,20 +96,16 @@ namespace Stubs.Vendor
                     return;
                 }
             }
-            else if (method.Equals("BasePlatePublish_GetXD", StringComparison.OrdinalIgnoreCase))
+            else
             {
-                Send(stream, "200 OK", "text/xml; charset=utf-8", Encoding.UTF8.GetBytes("<Welsara>" + Publishes(uri, "1", false) + "</Welsara>"));
-                return;
-            }
-            else if (method.Equals("SafetyPromotePublish_GetXD", StringComparison.OrdinalIgnoreCase))
-            {
-                Send(stream, "200 OK", "text/xml; charset=utf-8", Encoding.UTF8.GetBytes("<Welsara>" + Publishes(uri, "2", false) + "</Welsara>"));
-                return;
-            }
-            else if (method.Equals("Publish_GetAllowUpdateXD", StringComparison.OrdinalIgnoreCase))
-            {
-                Send(stream, "200 OK", "text/xml; charset=utf-8", Encoding.UTF8.GetBytes("<Welsara>" + Publishes(uri, null, true) + "</Welsara>"));
-                return;
+                // 子平台 1、2 各有自己的方法，其余子平台按子平台分组
+                string[] methods = { "BasePlatePublish_GetXD", "SafetyPromotePublish_GetXD", "Publish_GetAllowUpdateXD" };
+                int n = Array.FindIndex(methods, m => m.Equals(method, StringComparison.OrdinalIgnoreCase));
+                if (n >= 0)
+                {
+                    Send(stream, "200 OK", "text/xml; charset=utf-8", Encoding.UTF8.GetBytes("<Welsara>" + Publishes(uri, n < 2 ? (n + 1).ToString() : null, n == 2) + "</Welsara>"));
+                    return;
+                }
             }
             Send(stream, "404 Not Found", "text/plain", Encoding.UTF8.GetBytes("not found"));
         }
