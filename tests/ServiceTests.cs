@@ -75,7 +75,10 @@ namespace Tests
                 c.Open();
                 Assert.Equal(21, Convert.ToInt32(new SqlCommand("select max(id) from svc_t", c).ExecuteScalar()));
             }
-            string info = SiteTests.Get("/Sys/UpdateInfo.aspx?BD=" + Path.GetFileName(dir).Replace(".1", ".0"));
+            // 删除 app_offline.htm 之后，网站可能还要片刻才重新答出页面
+            string info = null;
+            for (int i = 0; i < 30 && SiteTests.Hidden(info ?? "", "hdIsOver") == null; i++, Thread.Sleep(1000))
+                info = SiteTests.Get("/Sys/UpdateInfo.aspx?BD=" + Path.GetFileName(dir).Replace(".1", ".0"));
             Assert.Equal("1", SiteTests.Hidden(info, "hdIsOver"));
         }
     
