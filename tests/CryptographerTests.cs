@@ -16,6 +16,8 @@ namespace Tests
             Assert.Equal("授权 licence", Aes.Decrypt(Aes.Encrypt("授权 licence")));
             Assert.Equal("授权 licence", Encoding.UTF8.GetString(Aes.Decrypt2(Aes.Encrypt2("授权 licence", "pw"), "pw")));
             Assert.NotEqual("授权 licence", Aes.Decrypt(en, "other"));
+            // 末尾是 0 的数据原样解出
+            Assert.Equal(new byte[] { 1, 0, 0 }, Aes.Decrypt2(Aes.Encrypt2(new byte[] { 1, 0, 0 }, "pw"), "pw"));
         }
 
         [Fact]
@@ -25,11 +27,13 @@ namespace Tests
             Assert.Equal(256, Convert.FromBase64String(RSA.Encrypt(new byte[111])).Length);
             using (RSACryptoServiceProvider own = new RSACryptoServiceProvider(1024))
             {
-                byte[] text = Encoding.UTF8.GetBytes("hello");
-                byte[] block = new byte[110];
-                text.CopyTo(block, 0);
-                string cipher = Convert.ToBase64String(own.Encrypt(block, false));
-                Assert.Equal("hello", RSA.Decrypt(cipher, own.ToXmlString(true)).TrimEnd('\0'));
+                // 与 Encrypt 相同：满 110 字节一块，末块不补 0；解出的正是原文
+                byte[] text = Encoding.UTF8.GetBytes(new string('x', 110) + "hello");
+                byte[] cipher = new byte[256];
+                own.Encrypt(Encoding.UTF8.GetBytes(new string('x', 110)), false).CopyTo(cipher, 0);
+                own.Encrypt(Encoding.UTF8.GetBytes("hello"), false).CopyTo(cipher, 128);
+                Assert.Equal(new string('x', 110) + "hello", RSA.Decrypt(Convert.ToBase64String(cipher), own.ToXmlString(true)));
+                Assert.Equal(text, RSA.Decrypt2(cipher, own.ToXmlString(true)));
                 Assert.Null(RSA.Decrypt(new byte[100], own.ToXmlString(true)));
                 Assert.Null(RSA.Decrypt2(new byte[129], own.ToXmlString(true)));
 

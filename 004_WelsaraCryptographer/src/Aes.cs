@@ -207,17 +207,10 @@ namespace Welsara.Cryptographer
             MemoryStream ms = new MemoryStream(encryptedData);
             CryptoStream cs = new CryptoStream(ms, AESDecrypt, CryptoStreamMode.Read);
             Byte[] buffer = new Byte[encryptedData.Length];
-            //一定要注意下面几行代码
-            cs.Read(buffer, 0, buffer.Length);
+            //一定要注意下面几行代码：只取实际解出的字节数，末尾的 0 也是数据
+            int len = cs.Read(buffer, 0, buffer.Length);
             ms.Close();
             cs.Close();
-            int len = buffer.Length;
-
-            //将末尾的byte数据减掉
-            for (; len > 0; len--)
-			{
-                if (buffer[len - 1] > 0) break;			 
-			}
             bReturn = new byte[len];
             for (int i = 0; i < len; i++)
 			{

@@ -28,7 +28,7 @@ namespace Welsara.Cryptographer
             {
                 for (int i = 0; i < loopLen; i++)
                 { 
-                    byte[] blocks = new byte[Step1];
+                    byte[] blocks = new byte[Math.Min(Step1, dataToEncrypt.Length - i * Step1)]; //末块不补 0
                     for (int j = 0; j < blocks.Length && (j + i * Step1) < dataToEncrypt.Length; j++)
                     {
                         blocks[j] = dataToEncrypt[j + i * Step1];
@@ -83,7 +83,7 @@ namespace Welsara.Cryptographer
             {
                 for (int i = 0; i < loopLen; i++)
                 {
-                    byte[] blocks = new byte[Step1];
+                    byte[] blocks = new byte[Math.Min(Step1, dataToEncrypt.Length - i * Step1)]; //末块不补 0
                     for (int j = 0; j < blocks.Length && (j + i * Step1) < dataToEncrypt.Length; j++)
                     {
                         blocks[j] = dataToEncrypt[j + i * Step1];
@@ -137,6 +137,7 @@ namespace Welsara.Cryptographer
             }
             int loopLen = encryptedData.Length / Step2;
             byte[] decryptedData = new byte[loopLen * Step1];
+            int len = 0; //实际解出的字节数（末块可短于 Step1）
             for (int i = 0; i < loopLen; i++)
             {
                 byte[] blocks = new byte[Step2];
@@ -150,11 +151,12 @@ namespace Welsara.Cryptographer
                 {
                     decryptedData[k + i * Step1] = decryptedBlocks[k];
                 }
+                len = i * Step1 + decryptedBlocks.Length;
 
             }
 
             //将UTF8形式的byte数组编码成为unicode的字符串 解密之后的数据都应该以UTF8编码存储
-            return System.Text.Encoding.UTF8.GetString(decryptedData);
+            return System.Text.Encoding.UTF8.GetString(decryptedData, 0, len);
 
         }
         #endregion
@@ -190,6 +192,7 @@ namespace Welsara.Cryptographer
             }
             int loopLen = encryptedData.Length / Step2;
             byte[] decryptedData = new byte[loopLen * Step1];
+            int len = 0; //实际解出的字节数（末块可短于 Step1）
             for (int i = 0; i < loopLen; i++)
             {
                 byte[] blocks = new byte[Step2];
@@ -203,9 +206,11 @@ namespace Welsara.Cryptographer
                 {
                     decryptedData[k + i * Step1] = decryptedBlocks[k];
                 }
+                len = i * Step1 + decryptedBlocks.Length;
 
             }
 
+            Array.Resize(ref decryptedData, len);
             return decryptedData;
         }
         #endregion

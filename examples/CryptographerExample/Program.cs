@@ -24,7 +24,7 @@ namespace CryptographerExample
             // RSA.Encrypt 用类的公钥：只有其所有者能解密
             Console.WriteLine("RSA.Encrypt (class key): " + Convert.FromBase64String(RSA.Encrypt(text)).Length + " bytes");
 
-            // 本程序自己的密钥对：按 110 字节一块加密，再用 RSA.Decrypt 解密
+            // 本程序自己的密钥对：像 RSA.Encrypt 一样按 110 字节一块加密（末块不补 0），再用 RSA.Decrypt 解密
             using (RSACryptoServiceProvider own = new RSACryptoServiceProvider(1024))
             {
                 byte[] data = Encoding.UTF8.GetBytes(text);
@@ -32,11 +32,11 @@ namespace CryptographerExample
                 byte[] cipher = new byte[blocks * 128];
                 for (int i = 0; i < blocks; i++)
                 {
-                    byte[] block = new byte[110];
-                    Array.Copy(data, i * 110, block, 0, Math.Min(110, data.Length - i * 110));
+                    byte[] block = new byte[Math.Min(110, data.Length - i * 110)];
+                    Array.Copy(data, i * 110, block, 0, block.Length);
                     own.Encrypt(block, false).CopyTo(cipher, i * 128);
                 }
-                Console.WriteLine("RSA.Decrypt (example's key pair): " + RSA.Decrypt(Convert.ToBase64String(cipher), own.ToXmlString(true)).TrimEnd('\0'));
+                Console.WriteLine("RSA.Decrypt (example's key pair): " + RSA.Decrypt(Convert.ToBase64String(cipher), own.ToXmlString(true)));
 
                 // 签名；VerifyHash 以类自己的厂商公钥验证，所以本程序的签名不被接受
                 string signature = RSA.HashAndSign(Convert.ToBase64String(data), own.ToXmlString(true));
