@@ -51,7 +51,8 @@ namespace Tests
             byte[] package = Fixtures.Build("svc", "create table svc_t(id int); insert into svc_t values (21);");
             Fixtures.Put("5.教务", "21.服务测试.zip", package);
 
-            string dir = Run("5.21.7");
+            // 上次中断的尝试留下了更长的 target.zip：下载后的文件与包逐字节相同
+            string dir = Run("5.21.7", new byte[package.Length + 100]);
             Assert.Contains("下载成功", Log(dir, "DownLog.txt"));
             Assert.Equal(package, File.ReadAllBytes(Path.Combine(dir, "target.zip")));
             Assert.Contains("AllCount=6", Log(dir, "UnZipLog.txt"));

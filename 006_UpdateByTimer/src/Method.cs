@@ -196,7 +196,7 @@ namespace UpdateByTimer
                     StreamReader myStreamReader = new StreamReader(fileStream);
 
                     //保存
-                    FileStream targetStream = new FileStream(targetFile, FileMode.OpenOrCreate, FileAccess.Write);
+                    FileStream targetStream = new FileStream(targetFile, FileMode.Create, FileAccess.Write);
                     int bufferSize = 102400;
                     byte[] readData = new byte[bufferSize];
                     int iStartPos = 0;
@@ -415,8 +415,14 @@ namespace UpdateByTimer
                     httpResponse.Close();
                     return null;
                 }
-                xd.Load(httpResponse.GetResponseStream());
-                httpResponse.Close();
+                try
+                {
+                    xd.Load(httpResponse.GetResponseStream());
+                }
+                finally
+                {
+                    httpResponse.Close();
+                }
 
                 result = xd;
             }

@@ -14,6 +14,7 @@ namespace UpdateByTimer
     {
         public static Timer MyTimer = null;
         public static bool IsUpdating = false;
+        private static readonly object UpdatingLock = new object();
         private System.ComponentModel.IContainer components = null;
         public UpdateByTimer()
         {
@@ -48,9 +49,12 @@ namespace UpdateByTimer
         /// <param name="e"></param>
         private void MyTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            if (IsUpdating)
-                return;
-            IsUpdating = true;
+            lock (UpdatingLock)     //检查与锁定一并完成，两次定时器回调不会同时升级
+            {
+                if (IsUpdating)
+                    return;
+                IsUpdating = true;
+            }
             
             //获取本地升级任务
             string UpdateDir = "";
@@ -192,7 +196,7 @@ namespace UpdateByTimer
                     szSql += "select @bakpath=[filename] from master.dbo.sysdatabases where [name]=@dbname ";
                     szSql += "set @bakpath=substring(@bakpath,1,len(@bakpath)-4) ";
                     szSql += "end ";
-                    szSql += "set @bakpath=@bakpath+'" + System.DateTime.Now.ToString("yyyy.MM.dd.mm.HH.ss") + ".bak' ";
+                    szSql += "set @bakpath=@bakpath+'" + System.DateTime.Now.ToString("yyyy.MM.dd.HH.mm.ss") + ".bak' ";
                     szSql += "BACKUP DATABASE @dbname TO DISK =@bakpath WITH FORMAT,NAME = 'Full Backup of [@dbname]';";
                     Method.ExecSQLScript(strSQLServer2000, dbName, strLoginID, strPassword, szSql, backupDir + "BakLog" + DBTags[i] + ".txt", backupDir);
                 }
