@@ -73,8 +73,14 @@ namespace schoolUpdateSubPlate
                     return null;
                 }
                 xd.XmlResolver = null;
-                xd.Load(response.GetResponseStream());
-                response.Close();
+                try
+                {
+                    xd.Load(response.GetResponseStream());
+                }
+                finally
+                {
+                    response.Close();
+                }
                 returnXd = xd;
             }
             catch

@@ -47,7 +47,7 @@ namespace schoolUpdateSubPlate.Sys
             }
             else  //判断是否存在备份目录 .1
             {
-                string s2=BackUpDirectory.Substring(0, BackUpDirectory.Length - 2 ) + ".1";
+                string s2=BackUpDirectory.Substring(0, Math.Max(0, BackUpDirectory.Length - 2)) + ".1";
                 if (IsUnderBase(BackUpPath, BackUpPath + s2 + "\\") && Directory.Exists(BackUpPath + s2 + "\\"))
                 {
                     isTrue=1;
@@ -103,6 +103,7 @@ namespace schoolUpdateSubPlate.Sys
                 int count1 = 0;
                 int count2 = 0;
                 int count3 = 0;
+                int countAll = 0;
                 bool fInfo = false;
                 string s2 = "";
                 using (FileStream file = new FileStream(s, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -114,6 +115,7 @@ namespace schoolUpdateSubPlate.Sys
                         if (sT.StartsWith("AllCount="))  //解压完成标记
                         {
                             fInfo = true;
+                            int.TryParse(sT.Substring(9), out countAll);
                         }
                         else
                         {
@@ -139,7 +141,7 @@ namespace schoolUpdateSubPlate.Sys
                     }
                     sr.Close();
                 }
-                s2 = (fInfo ? "共" + count3 + "个文件，" : "") + "已解压" + count3 + "个文件，其中失败" + count1 + "个，警告" + count2 + "个<br/>" + s2;
+                s2 = (fInfo ? "共" + countAll + "个文件，" : "") + "已解压" + count3 + "个文件，其中失败" + count1 + "个，警告" + count2 + "个<br/>" + s2;
                 lbUnZip.Text = s2;
             }
             else
