@@ -41,6 +41,12 @@ namespace Tests
             var zf = new ICSharpCode.SharpZipLib.Zip.ZipFile(zip);
             Assert.True(zf[zf.FindEntry("WebSite/bin/a.txt", true)].IsCrypted);
             zf.Close();
+
+            // 目录名带点（NewDir 的随机名）、末尾没有分隔符：同样打入其中全部文件
+            string zip2 = Path.Combine(NewDir("zip"), "p2.zip");
+            Assert.True(new base_zip().Create(zip2, src, null));
+            using (ZipFile z = new ZipFile(zip2))
+                Assert.True(z.FindEntry("WebSite/bin/a.txt", true) >= 0);
         }
     
         static string Zip(params string[] nameAndContent)
@@ -76,6 +82,36 @@ namespace Tests
             Assert.False(new base_zip().Extract(Zip("../escape.txt", "e"), target, backup));
             Assert.False(File.Exists(Path.Combine(target, "..", "escape.txt")));
             Assert.Contains("\"FailCount\": 1", File.ReadAllText(backup + "UnZipLog.txt"));
+        }
+
+        [Fact]
+        public void ExtractKeepsTheOriginalWhenAWriteFails()
+        {
+            string target = NewDir("target"), backup = NewDir("backup") + "/";
+            Directory.CreateDirectory(Path.Combine(target, "site"));
+            File.WriteAllText(Path.Combine(target, "site", "a.txt"), "old");
+            File.SetLastWriteTime(Path.Combine(target, "site", "a.txt"), new DateTime(2020, 1, 1));
+            string zip = Zip("site/a.txt", "new");
+            // 压缩数据的块类型改为保留值 11：每次尝试都在截断目标文件之后读失败
+            byte[] b = File.ReadAllBytes(zip);
+            b[30 + BitConverter.ToUInt16(b, 26) + BitConverter.ToUInt16(b, 28)] |= 0x06;
+            File.WriteAllBytes(zip, b);
+
+            Assert.False(new base_zip().Extract(zip, target, backup));
+            Assert.Equal("old", File.ReadAllText(Path.Combine(target, "site", "a.txt")));
+            Assert.Equal("old", File.ReadAllText(backup + "site/a.txt.old"));
+        }
+
+        [Fact]
+        public void Extract2BringsTheSiteBackOnlineWhenAnEntryThrows()
+        {
+            string root = NewDir("root"), backup = NewDir("task") + "/";
+            Directory.CreateDirectory(Path.Combine(root, "WebSite"));
+            // 目录条目与已写出的文件同名，建目录时抛出
+            string zip = Zip("WebSite/a.txt", "a", "WebSite/a.txt/", "");
+            Assert.ThrowsAny<IOException>(() => new base_zip().Extract2(zip, root, backup, 5));
+            Assert.Contains("WebSite系统下线成功", File.ReadAllText(backup + "UnZipLog.txt"));
+            Assert.False(File.Exists(Path.Combine(root, "WebSite", "app_offline.htm")));
         }
 
         [Fact]

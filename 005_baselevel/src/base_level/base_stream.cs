@@ -11,17 +11,18 @@ namespace base_level
 
         public void Write(string path, string s)
         {
-            StreamWriter sw = new StreamWriter(path, false, Encoding.Default);
-            sw.Write(s);
-            sw.Close();
+            using (StreamWriter sw = new StreamWriter(path, false, Encoding.Default))
+            {
+                sw.Write(s);
+            }
         }
 
         public string Read(string path)
         {
-            StreamReader reader = new StreamReader(path, Encoding.Default);
-            string str = reader.ReadToEnd();
-            reader.Close();
-            return str;
+            using (StreamReader reader = new StreamReader(path, Encoding.Default))
+            {
+                return reader.ReadToEnd();
+            }
         }
     }
 }

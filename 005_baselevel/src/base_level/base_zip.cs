@@ -65,9 +65,10 @@ namespace base_level
 		    activeZipFile_ = zipFile;
 
 		    string sourceDirectory=Path.GetFullPath(directoryName);
-		    // The last path segment of directoryName, turned into a regex by WildcardToRegex,
-		    // becomes the scanner's file filter.
-		    string directoryFilter=Path.GetFileName(directoryName);
+		    // The last path segment of directoryName plus "*", turned into a regex by
+		    // WildcardToRegex, becomes the scanner's file filter; it matches the full path of every
+		    // file below that directory, also when the directory name has a dot.
+		    string directoryFilter=Path.GetFileName(directoryName)+"*";
 		    // Entry names are made relative to sourceDirectory, so the archive does not contain
 		    // absolute paths.
 		    zipFile.NameTransform = (INameTransform) new ZipNameTransform(sourceDirectory);
@@ -264,8 +265,9 @@ namespace base_level
         sr.Close();
       }
 
-      if (zipFile.Count>0 && FailCount==0) return true;
-      return false;
+      bool bReturn=zipFile.Count>0 && FailCount==0;
+      zipFile.Close();
+      return bReturn;
     }
 
     /// <summary>
@@ -320,6 +322,7 @@ namespace base_level
       }
 
       int   IsBackUp=0;
+      string backupFileName=null;
       if (File.Exists(targetFileName))
       {
         FileInfo oldInfo=new FileInfo(targetFileName);
@@ -335,7 +338,7 @@ namespace base_level
 
           // The backup keeps the entry's relative path with ".old" appended and is overwritten on
           // every run.
-          string backupFileName = Path.Combine(backupDir, entryFilename+".old");
+          backupFileName = Path.Combine(backupDir, entryFilename+".old");
           if (!IsInsideDir(backupDir,backupFileName))
           {
             throw new IOException("路径超出目标目录");
@@ -350,9 +353,19 @@ namespace base_level
         }
       }
 
-      using (FileStream outputStream = File.Create(targetFileName))
+      try
       {
-        StreamUtils.Copy(inputStream, outputStream, GetBuffer());
+        using (FileStream outputStream = File.Create(targetFileName))
+        {
+          StreamUtils.Copy(inputStream, outputStream, GetBuffer());
+        }
+      }
+      catch
+      {
+        // A write that fails midway puts the original back from its backup, so a retry backs up
+        // the original again instead of the truncated file.
+        if (backupFileName!=null) File.Copy(backupFileName,targetFileName,true);
+        throw;
       }
 
       // Copying the entry time means that a repeated run sees equal timestamps and skips the
@@ -394,28 +407,36 @@ namespace base_level
       ZipFile zipFile = new ZipFile(fileName);
       zipFile.Password=this.password_;
       int    AllCount=0;
-      for (int i = 0; i < zipFile.Count; ++i)
+      try
       {
-        ZipEntry theEntry = zipFile[i];
+        for (int i = 0; i < zipFile.Count; ++i)
+        {
+          ZipEntry theEntry = zipFile[i];
 
-        if (theEntry.IsFile)
-        {
-          ExtractFile2(zipFile.GetInputStream(theEntry), theEntry, targetDir,backupDir,SubPlate_ID);
-          // Counts every file entry, including entries that ExtractFile2 skips or fails on.
-          AllCount++;
-        }
-        else if (theEntry.IsDirectory)
-        {
-          string targetFileName = Path.Combine(targetDir,theEntry.Name);
-          if (IsInsideDir(targetDir,targetFileName))
+          if (theEntry.IsFile)
           {
-            string targetDirName=Path.GetDirectoryName(Path.GetFullPath(targetFileName));
-            Directory.CreateDirectory(targetDirName);
+            ExtractFile2(zipFile.GetInputStream(theEntry), theEntry, targetDir,backupDir,SubPlate_ID);
+            // Counts every file entry, including entries that ExtractFile2 skips or fails on.
+            AllCount++;
+          }
+          else if (theEntry.IsDirectory)
+          {
+            string targetFileName = Path.Combine(targetDir,theEntry.Name);
+            if (IsInsideDir(targetDir,targetFileName))
+            {
+              string targetDirName=Path.GetDirectoryName(Path.GetFullPath(targetFileName));
+              Directory.CreateDirectory(targetDirName);
+            }
           }
         }
+        UnZipLog(backupDir,"AllCount="+AllCount);
       }
-      UnZipLog(backupDir,"AllCount="+AllCount);
-      site_online(targetDir,backupDir);
+      finally
+      {
+        // Also when an entry throws, the archive is released and the sites come back online.
+        zipFile.Close();
+        site_online(targetDir,backupDir);
+      }
       // These directories exist in backupDir only if ExtractFile2 backed up files from those
       // trees; CompressWithoutPassword deletes them after zipping.
       if (Directory.Exists(backupDir+"WebSite"))
@@ -679,6 +700,7 @@ namespace base_level
           objSReader.Close();
         }
       }
+      zipFile.Close();
 
       return Name;
     }

@@ -178,7 +178,8 @@ namespace priviTec
                 File.Delete(scripFile);
             }
 
-            //2 执行其它不在顺序文件中的脚本
+            //2 执行其它不在顺序文件中的脚本（没有脚本目录的包只有文件）
+            if (!Directory.Exists(scriptPath)) return;
             DirectoryInfo dirInfo = new DirectoryInfo(scriptPath);
             FileInfo[] fileInfo = dirInfo.GetFiles();
             for (int i = 0; i < fileInfo.Length; i++)
@@ -239,8 +240,10 @@ namespace priviTec
             Shell.StandardInput.WriteLine();
             Shell.StandardInput.WriteLine("exit");
             Shell.StandardInput.Close();
+            //错误流同时读出，免得它写满管道时两个进程互相等待
+            System.Threading.Tasks.Task<string> errTask = Shell.StandardError.ReadToEndAsync();
             string m_strErr = Shell.StandardOutput.ReadToEnd();
-            string m_strOutput = Shell.StandardError.ReadToEnd();
+            string m_strOutput = errTask.Result;
             Shell.StandardOutput.Close();
             Shell.WaitForExit();
             Shell.Close();
@@ -276,8 +279,10 @@ namespace priviTec
             Shell.StartInfo.CreateNoWindow = true;
 
             Shell.Start();
+            //错误流同时读出，免得它写满管道时两个进程互相等待
+            System.Threading.Tasks.Task<string> errTask = Shell.StandardError.ReadToEndAsync();
             string m_strOutput = Shell.StandardOutput.ReadToEnd();
-            string m_strErr = Shell.StandardError.ReadToEnd();
+            string m_strErr = errTask.Result;
             Shell.StandardOutput.Close();
             Shell.WaitForExit();
             Shell.Close();
