@@ -23,6 +23,11 @@ namespace Tests
             Database.ExecuteNonQuery("create procedure p_item_get @id int as select id, name, made from item where id = @id");
             Database.ExecuteNonQuery("create procedure p_item_content @id int as select name, Content from item where id = @id");
             Database.ExecuteNonQuery("create procedure p_item_xml @id int as select '<item id=\"' || id || '\">' || name || '</item>' from item where id = @id");
+            foreach (Func<string, int> run in new Func<string, int>[] { Database.ExecuteNonQuery, Database2.ExecuteNonQuery })
+            {
+                run("create procedure p_xml_out @v nvarchar(20), @n int output as set @n = 5; select '<v>' || @v || '</v>'; return 6");
+                run("create procedure p_content_first @v nvarchar(20) as select @v as Content, 'n' as name");
+            }
         }
 
         [Fact]
@@ -62,6 +67,26 @@ namespace Tests
             XmlReader reader = Database.ExeProcXmlReader("p_item_xml", new object[] { null, 8 });
             reader.MoveToContent();
             Assert.Equal("eight", reader.ReadElementContentAsString());
+        }
+
+        [Fact]
+        public void XmlReaderBringsOutputsAndContentNeedNotBeLast()
+        {
+            foreach (Func<string, object[], XmlReader> xmlReader in new Func<string, object[], XmlReader>[] { Database.ExeProcXmlReader, Database2.ExeProcXmlReader })
+            {
+                object[] parms = { null, "x", 0 };
+                XmlReader reader = xmlReader("p_xml_out", parms);
+                Assert.Equal(6, parms[0]);
+                Assert.Equal(5, parms[2]);
+                reader.MoveToContent();
+                Assert.Equal("x", reader.ReadElementContentAsString());
+            }
+            foreach (Func<string, object[], XmlDataDocument> cdata in new Func<string, object[], XmlDataDocument>[] { Database.ExeProcXmlDataDocumentCDATA, Database2.ExeProcXmlDataDocumentCDATA })
+            {
+                XmlElement record = (XmlElement)cdata("p_content_first", new object[] { null, "c" }).DocumentElement.FirstChild;
+                Assert.Equal("n", record.GetAttribute("name"));
+                Assert.Equal("c", ((XmlCDataSection)record.FirstChild).Data);
+            }
         }
 
         [Fact]

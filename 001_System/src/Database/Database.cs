@@ -173,7 +173,15 @@ namespace System.Database
 			SqlConnection CONN = new SqlConnection(CONN_STRING);
 			SqlCommand COM=new SqlCommand(szSql,CONN);
 			CONN.Open();
-			return COM.ExecuteReader(CommandBehavior.CloseConnection);
+			try
+			{
+				return COM.ExecuteReader(CommandBehavior.CloseConnection);
+			}
+			catch
+			{
+				CONN.Close();	//出错时没有 DataReader 替调用者关闭连接
+				throw;
+			}
 		}
 
 		//执行一个存储过程的更改操作，返回影响的行数。参照此类中其他方法就可以很容易的理解此方法。
@@ -189,12 +197,12 @@ namespace System.Database
 				COM.CommandTimeout=600;
 				CONN.Open();
 				SqlCommandBuilder.DeriveParameters(COM);
-				for(int i=0;i<COM.Parameters.Count && i<objParms.Length;i++)
+				for(int i=0;objParms != null && i<COM.Parameters.Count && i<objParms.Length;i++)
 				{
 					COM.Parameters[i].Value = objParms[i];
 				}
 				int iRes = COM.ExecuteNonQuery();
-				for(int i=0;i<COM.Parameters.Count && i<objParms.Length;i++)
+				for(int i=0;objParms != null && i<COM.Parameters.Count && i<objParms.Length;i++)
 				{
 					if(
 						COM.Parameters[i].Direction == System.Data.ParameterDirection.InputOutput
@@ -221,12 +229,12 @@ namespace System.Database
 				COM.CommandTimeout=600;
 				CONN.Open();
 				SqlCommandBuilder.DeriveParameters(COM);
-				for(int i=0;i<COM.Parameters.Count && i<objParms.Length;i++)
+				for(int i=0;objParms != null && i<COM.Parameters.Count && i<objParms.Length;i++)
 				{
 					COM.Parameters[i].Value = objParms[i];
 				}
 				object oRes = COM.ExecuteScalar();
-				for(int i=0;i<COM.Parameters.Count && i<objParms.Length;i++)
+				for(int i=0;objParms != null && i<COM.Parameters.Count && i<objParms.Length;i++)
 				{
 					if(
 						COM.Parameters[i].Direction == System.Data.ParameterDirection.InputOutput
@@ -288,15 +296,24 @@ namespace System.Database
 			COM.CommandType = System.Data.CommandType.StoredProcedure; 
 			COM.CommandTimeout=600;
 			CONN.Open();
-			if(objParms != null)
+			SqlDataReader _data;
+			try
 			{
-				SqlCommandBuilder.DeriveParameters(COM);
-				for(int i=0;i<COM.Parameters.Count && i<objParms.Length;i++)
+				if(objParms != null)
 				{
-					COM.Parameters[i].Value = objParms[i];
+					SqlCommandBuilder.DeriveParameters(COM);
+					for(int i=0;i<COM.Parameters.Count && i<objParms.Length;i++)
+					{
+						COM.Parameters[i].Value = objParms[i];
+					}
 				}
+				_data = COM.ExecuteReader(CommandBehavior.CloseConnection);
 			}
-			SqlDataReader _data = COM.ExecuteReader(CommandBehavior.CloseConnection);
+			catch
+			{
+				CONN.Close();	//出错时没有 DataReader 替调用者关闭连接
+				throw;
+			}
 			for(int i=0;i<COM.Parameters.Count && i<objParms.Length;i++)
 			{
 				if(
@@ -329,7 +346,15 @@ namespace System.Database
 					COM.Parameters[i].Value = objParms[i];
 				}
 			}
-			XmlReader _data = COM.ExecuteXmlReader();
+			//读入内存后关闭读取器与连接：连接得以释放，输出参数也要到这时才有值
+			XmlReader _sql = COM.ExecuteXmlReader();
+			StringWriter _sw = new StringWriter();
+			XmlWriter _xw = XmlWriter.Create(_sw, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment });
+			_xw.WriteNode(_sql, true);
+			_xw.Close();
+			_sql.Close();
+			CONN.Close();
+			XmlReader _data = XmlReader.Create(new StringReader(_sw.ToString()), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
 			for(int i=0;i<COM.Parameters.Count && i<objParms.Length;i++)
 			{
 				if(
@@ -448,15 +473,18 @@ namespace System.Database
 				while(_data.Read())
 				{
 					_xtw.WriteStartElement("Record");
+					string _content = null;
 					for(int i = 0;i<_data.FieldCount ;i++)
 					{
 						if(_data.GetName(i).ToString() == "Content")
 						{
-							_xtw.WriteCData(_data[i].ToString());
+							_content = _data[i].ToString();
 						}
 						else
 							_xtw.WriteAttributeString(_data.GetName(i),_data[i].ToString());
 					}
+					//CDATA 写在全部属性之后，Content 列不必是最后一列
+					if(_content != null) _xtw.WriteCData(_content);
 					_xtw.WriteEndElement();
 				}
 				_data.Close();

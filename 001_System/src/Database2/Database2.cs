@@ -154,7 +154,15 @@ namespace System.Database2
             SqlConnection cn = new SqlConnection(CONN_STRING);
             SqlCommand myCommand = new SqlCommand(szSql, cn);
             cn.Open();
-            return myCommand.ExecuteReader(CommandBehavior.CloseConnection);
+            try
+            {
+                return myCommand.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                cn.Close(); //出错时没有 DataReader 替调用者关闭连接
+                throw;
+            }
         }
 
         /// <summary>
@@ -177,13 +185,13 @@ namespace System.Database2
                 SqlCommandBuilder.DeriveParameters(myCommand);
 
                 int i = 0;
-                for (; i < myCommand.Parameters.Count && i < objParms.Length; i++)
+                for (; objParms != null && i < myCommand.Parameters.Count && i < objParms.Length; i++)
                 {
                     myCommand.Parameters[i].Value = objParms[i];
                 }
                 int RetNum = myCommand.ExecuteNonQuery();
 
-                for (int m = 0; m < myCommand.Parameters.Count && m < objParms.Length; m++)
+                for (int m = 0; objParms != null && m < myCommand.Parameters.Count && m < objParms.Length; m++)
                 {
                     if (myCommand.Parameters[m].Direction == ParameterDirection.InputOutput
                         || myCommand.Parameters[m].Direction == ParameterDirection.Output
@@ -215,13 +223,13 @@ namespace System.Database2
                 SqlCommandBuilder.DeriveParameters(myCommand);
 
                 int i = 0;
-                for (; i < myCommand.Parameters.Count && i < objParms.Length; i++)
+                for (; objParms != null && i < myCommand.Parameters.Count && i < objParms.Length; i++)
                 {
                     myCommand.Parameters[i].Value = objParms[i];
                 }
                 object oReturn = myCommand.ExecuteScalar();
 
-                for (int m = 0; m < myCommand.Parameters.Count && m < objParms.Length; m++)
+                for (int m = 0; objParms != null && m < myCommand.Parameters.Count && m < objParms.Length; m++)
                 {
                     if (myCommand.Parameters[m].Direction == ParameterDirection.InputOutput
                         || myCommand.Parameters[m].Direction == ParameterDirection.Output
@@ -294,15 +302,24 @@ namespace System.Database2
             myCommand.CommandType = CommandType.StoredProcedure;
             cn.Open();
 
-            if (objParms != null)
+            SqlDataReader myReader;
+            try
             {
-                SqlCommandBuilder.DeriveParameters(myCommand);
-                for (int i = 0; i < myCommand.Parameters.Count && i < objParms.Length; i++)
+                if (objParms != null)
                 {
-                    myCommand.Parameters[i].Value = objParms[i];
+                    SqlCommandBuilder.DeriveParameters(myCommand);
+                    for (int i = 0; i < myCommand.Parameters.Count && i < objParms.Length; i++)
+                    {
+                        myCommand.Parameters[i].Value = objParms[i];
+                    }
                 }
+                myReader = myCommand.ExecuteReader(CommandBehavior.CloseConnection);
             }
-            SqlDataReader myReader = myCommand.ExecuteReader(CommandBehavior.CloseConnection);
+            catch
+            {
+                cn.Close(); //出错时没有 DataReader 替调用者关闭连接
+                throw;
+            }
 
             for (int m = 0; objParms != null && m < myCommand.Parameters.Count && m < objParms.Length; m++)
             {
@@ -335,7 +352,15 @@ namespace System.Database2
                     myCommand.Parameters[i].Value = objParms[i];
                 }
             }
-            XmlReader myXmlReader = myCommand.ExecuteXmlReader();
+            //读入内存后关闭读取器与连接：连接得以释放，输出参数也要到这时才有值
+            XmlReader sqlXmlReader = myCommand.ExecuteXmlReader();
+            StringWriter writer = new StringWriter();
+            XmlWriter xmlWriter = XmlWriter.Create(writer, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment });
+            xmlWriter.WriteNode(sqlXmlReader, true);
+            xmlWriter.Close();
+            sqlXmlReader.Close();
+            cn.Close();
+            XmlReader myXmlReader = XmlReader.Create(new StringReader(writer.ToString()), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
             for (int m = 0; objParms != null && m < myCommand.Parameters.Count && m < objParms.Length; m++)
             {
                 if (myCommand.Parameters[m].Direction == ParameterDirection.InputOutput
@@ -431,17 +456,20 @@ namespace System.Database2
                 {
 
                     mywriter.WriteStartElement("Record");
+                    string content = null;
                     for (int i = 0; i < myReader.FieldCount; i++)
                     {
                         if (myReader.GetName(i).ToString() == "Content")
                         {
-                            mywriter.WriteCData(myReader[i].ToString());
+                            content = myReader[i].ToString();
                         }
                         else
                         {
                             mywriter.WriteAttributeString(myReader.GetName(i), myReader[i].ToString());
                         }
                     }
+                    //CDATA 写在全部属性之后，Content 列不必是最后一列
+                    if (content != null) mywriter.WriteCData(content);
                     mywriter.WriteEndElement();
                 }
                 myReader.Close();
