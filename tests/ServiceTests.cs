@@ -79,7 +79,7 @@ namespace Tests
             // 删除 app_offline.htm 之后，网站可能还要片刻才重新答出页面
             string info = null;
             for (int i = 0; i < 30 && SiteTests.Hidden(info ?? "", "hdIsOver") == null; i++, Thread.Sleep(1000))
-                info = SiteTests.Get("/Sys/UpdateInfo.aspx?BD=" + Path.GetFileName(dir).Replace(".1", ".0"));
+                info = SiteTests.Get("/Sys/UpdateInfo.aspx?BD=" + Path.GetFileNameWithoutExtension(dir) + ".0");
             Assert.Equal("1", SiteTests.Hidden(info, "hdIsOver"));
         }
     
