@@ -71,7 +71,7 @@ namespace base_level
 		    string directoryFilter=Path.GetFileName(directoryName)+"*";
 		    // Entry names are made relative to sourceDirectory, so the archive does not contain
 		    // absolute paths.
-		    zipFile.NameTransform = (INameTransform) new ZipNameTransform(sourceDirectory);
+		    zipFile.NameTransform = new ZipNameTransform(sourceDirectory);
 
 		    FileSystemScanner scanner = new FileSystemScanner(base_zip.WildcardToRegex(directoryFilter));
 		    scanner.ProcessFile = new ProcessFileHandler(this.ProcessFile);
@@ -636,7 +636,7 @@ namespace base_level
       catch(Exception EE){
         FailInfo=EE.Message;
       }
-      UnZipLog(backupDir,(IsNetCore?"WebCore":"WebSite")+"系统下线"+Convert.ToString(FailInfo.Length<=0?"成功":("失败："+FailInfo)));
+      UnZipLog(backupDir,(IsNetCore?"WebCore":"WebSite")+"系统下线"+(FailInfo.Length<=0?"成功":("失败："+FailInfo)));
       if (FailInfo.Length<=0) System.Threading.Thread.Sleep(10000);
     }
 
@@ -662,7 +662,7 @@ namespace base_level
       catch(Exception EE){
         FailInfo=EE.Message;
       }
-      UnZipLog(backupDir,"系统上线"+Convert.ToString(FailInfo.Length<=0?"成功":("失败："+FailInfo)));
+      UnZipLog(backupDir,"系统上线"+(FailInfo.Length<=0?"成功":("失败："+FailInfo)));
     }
 
     internal void UnZipLog(string backupDir,string LogInfo)
@@ -796,7 +796,7 @@ namespace base_level
 					DirNodeList DirList = new DirNodeList();
 					DirList.Add(SourceDir);
 
-					using (ZipOutputStream z = new ZipOutputStream((Stream)File.Create(Target)))
+					using (ZipOutputStream z = new ZipOutputStream(File.Create(Target)))
 					{
 						for (DirNode Node = DirList.First; Node != null; Node = Node.Next)
 						{
@@ -825,7 +825,7 @@ namespace base_level
 							}
 
 							z.SetLevel(9);
-							byte[] Data = new byte[4096];
+							byte[] Data = new byte[bufferSize_];
 
 							foreach (string FilePath in CurrentFiles)
 							{

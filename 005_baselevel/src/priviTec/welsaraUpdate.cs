@@ -157,10 +157,10 @@ namespace priviTec
                     {
                         OnProcessStep("执行脚本... " + name);
 
-                        string s1 = hexfileObj.Read(dllFile);
+                        string encryptedSql = hexfileObj.Read(dllFile);
                         File.Delete(dllFile);
 
-                        string sql = base_aesObj.AESDecrypt(s1);                                               
+                        string sql = base_aesObj.AESDecrypt(encryptedSql);                                               
                        
                         //windows登陆
                         if (bIsWindowsLogin)
@@ -191,8 +191,8 @@ namespace priviTec
                 {
                     OnProcessStep("执行脚本... " + name);
 
-                    string s1 = hexfileObj.Read(filename);
-                    string sql = base_aesObj.AESDecrypt(s1);                                        
+                    string encryptedSql = hexfileObj.Read(filename);
+                    string sql = base_aesObj.AESDecrypt(encryptedSql);                                        
 
                     //windows登陆
                     if (bIsWindowsLogin)
@@ -212,7 +212,6 @@ namespace priviTec
         public string ExecSQLScript(string unzipPath,string szSQLServer, string dbName, string szLoginID, string szPassword, string szSQL, int nWaitTime,string otherInfo)
         {
             Process Shell = new Process();
-            Shell = new Process();
 
             Shell.StartInfo.FileName = "sqlcmd";
             Shell.StartInfo.RedirectStandardInput = true;
@@ -242,25 +241,24 @@ namespace priviTec
             Shell.StandardInput.Close();
             //错误流同时读出，免得它写满管道时两个进程互相等待
             System.Threading.Tasks.Task<string> errTask = Shell.StandardError.ReadToEndAsync();
-            string m_strErr = Shell.StandardOutput.ReadToEnd();
-            string m_strOutput = errTask.Result;
+            string m_strOutput = Shell.StandardOutput.ReadToEnd();
+            string m_strErr = errTask.Result;
             Shell.StandardOutput.Close();
             Shell.WaitForExit();
             Shell.Close();
             Shell = null;
             //错误日志
             string logInfo = "脚本文件:" + otherInfo + "\r\n";
-            logInfo = logInfo + m_strErr + "\r\n";
             logInfo = logInfo + m_strOutput + "\r\n";
+            logInfo = logInfo + m_strErr + "\r\n";
             Log(unzipPath + "\\sqlLog.txt", "执行sql脚本", logInfo);
 
-            return m_strErr;
+            return m_strOutput;
         }
 
         public string ExecSQLFile(string unzipPath,string szSQLServer, string szLoginID, string szPassword, string szSQLFile,string otherInfo)
         {
             Process Shell = new Process();
-            Shell = new Process();
 
             Shell.StartInfo.FileName = "sqlcmd";
             Shell.StartInfo.RedirectStandardOutput = true;
