@@ -193,7 +193,6 @@ namespace UpdateByTimer
                     Uri httpUrl = new Uri(szUrl);
                     WebClient MyWebClient = new WebClient();
                     Stream fileStream = MyWebClient.OpenRead(httpUrl);
-                    StreamReader myStreamReader = new StreamReader(fileStream);
 
                     //保存
                     FileStream targetStream = new FileStream(targetFile, FileMode.Create, FileAccess.Write);

@@ -86,8 +86,8 @@ namespace UpdateByTimer
 
         private void serviceInstaller1_BeforeUninstall(object sender, InstallEventArgs e)
         {
-            string startServiceOrder = "sc stop " + "WelsaraUpdate-" + Method.WebSitePath.GetHashCode().ToString("X");
-            p.StandardInput.WriteLine(startServiceOrder);
+            string stopServiceOrder = "sc stop " + "WelsaraUpdate-" + Method.WebSitePath.GetHashCode().ToString("X");
+            p.StandardInput.WriteLine(stopServiceOrder);
             p.StandardInput.WriteLine("exit");
         }
     }

@@ -58,8 +58,8 @@ namespace UpdateByTimer
             
             //获取本地升级任务
             string UpdateDir = "";
-            bool UdateResult = Method.GetUpdateTask(out UpdateDir);
-            if (UdateResult)
+            bool UpdateResult = Method.GetUpdateTask(out UpdateDir);
+            if (UpdateResult)
             {
                 Method.OperateLog_Add("开始升级：" + UpdateDir);
 
@@ -161,8 +161,7 @@ namespace UpdateByTimer
             string Database = "";
             string UserID = "";
             string Password = "";
-            bool conResult = false;
-            conResult = Method.GetSQLConnection("", out Server, out Database, out UserID, out Password); //获取数据库连接信息
+            bool conResult = Method.GetSQLConnection("", out Server, out Database, out UserID, out Password); //获取数据库连接信息
             string[] DBTags = { "", "2", "3", "4", "5", "m" };      //数据库编号标志
             #endregion
             #region 备份数据库与运行sql
@@ -223,14 +222,14 @@ namespace UpdateByTimer
                 ///////////////////////////////////////
                 //更改教育部数据对应的数据库并执行
                 int SqlCount = 0;
-                StreamReader srLogFile = new StreamReader(LoadFile, Encoding.Default);
-                while (!srLogFile.EndOfStream)
+                StreamReader srLoadFile = new StreamReader(LoadFile, Encoding.Default);
+                while (!srLoadFile.EndOfStream)
                 {
                     //停5秒
                     System.Threading.Thread.Sleep(5000);
 
 
-                    string LineScriptName = srLogFile.ReadLine().Trim();
+                    string LineScriptName = srLoadFile.ReadLine().Trim();
                     if (LineScriptName.Length <= 0)
                         continue;
 
@@ -242,9 +241,9 @@ namespace UpdateByTimer
                         string szSQL = szSQLFileDir + System.IO.Path.GetFileNameWithoutExtension(LineScriptName) + ".dll";
                         if (File.Exists(szSQL))
                         {
-                            StreamReader swsql = new StreamReader(szSQL, Encoding.Default);
-                            string szExecSql = swsql.ReadToEnd();
-                            swsql.Close();
+                            StreamReader srSql = new StreamReader(szSQL, Encoding.Default);
+                            string szExecSql = srSql.ReadToEnd();
+                            srSql.Close();
 
                             //解密脚本
                             szExecSql = MyAES.AESDecrypt(szExecSql);
@@ -270,7 +269,7 @@ namespace UpdateByTimer
                         wtLog.Close();
                     }
                 }
-                srLogFile.Close();
+                srLoadFile.Close();
                 StreamWriter swWriteLoadLog = new StreamWriter(backupDir + "SqlLog" + DBTags[i] + ".txt", true);
                 swWriteLoadLog.WriteLine("SqlFileCount=" + SqlCount);
                 swWriteLoadLog.Close();
