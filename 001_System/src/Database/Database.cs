@@ -476,7 +476,7 @@ namespace System.Database
 					string _content = null;
 					for(int i = 0;i<_data.FieldCount ;i++)
 					{
-						if(_data.GetName(i).ToString() == "Content")
+						if(_data.GetName(i) == "Content")
 						{
 							_content = _data[i].ToString();
 						}

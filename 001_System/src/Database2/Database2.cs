@@ -55,7 +55,7 @@ namespace System.Database2
                     //try in ..\web.config
                     XmlDocument doc = new XmlDocument();
                     doc.Load("..\\web.config");
-                    XmlElement ele = (XmlElement)doc["configuration"]["appSettings"];
+                    XmlElement ele = doc["configuration"]["appSettings"];
                     for (int l = 0; l < ele.ChildNodes.Count; l++)
                     {
                         XmlNode node = ele.ChildNodes[l];
@@ -135,10 +135,10 @@ namespace System.Database2
             CheckExpire();
             using (SqlConnection cn = new SqlConnection(CONN_STRING))
             {
-                SqlDataAdapter myCommand = new SqlDataAdapter(szSql, cn);
-                myCommand.SelectCommand.CommandTimeout = 120;
+                SqlDataAdapter myAdapter = new SqlDataAdapter(szSql, cn);
+                myAdapter.SelectCommand.CommandTimeout = 120;
                 DataTable myDataTable = new DataTable();
-                myCommand.Fill(myDataTable);
+                myAdapter.Fill(myDataTable);
                 return myDataTable;
             }
         }
@@ -459,7 +459,7 @@ namespace System.Database2
                     string content = null;
                     for (int i = 0; i < myReader.FieldCount; i++)
                     {
-                        if (myReader.GetName(i).ToString() == "Content")
+                        if (myReader.GetName(i) == "Content")
                         {
                             content = myReader[i].ToString();
                         }
