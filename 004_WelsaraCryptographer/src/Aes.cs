@@ -41,8 +41,7 @@ namespace Welsara.Cryptographer
             Byte[] bReturn = ms.ToArray();
             ms.Close();
             cs.Close();
-            string EncryptedData = Convert.ToBase64String(bReturn);
-            return EncryptedData;
+            return Convert.ToBase64String(bReturn);
         }
         #endregion
 
@@ -52,9 +51,7 @@ namespace Welsara.Cryptographer
             Byte[] toEncrypt = ASCIIEncoding.UTF8.GetBytes(dataToEncrypt);
 
 
-            string EncryptStr = Encrypt(toEncrypt, strPassword);
-
-            return EncryptStr;
+            return Encrypt(toEncrypt, strPassword);
         }
         #endregion
 
@@ -64,9 +61,7 @@ namespace Welsara.Cryptographer
             Byte[] toEncrypt = ASCIIEncoding.UTF8.GetBytes(dataToEncrypt);
 
 
-            string EncryptStr = Encrypt(toEncrypt, strPassword);
-
-            return EncryptStr;
+            return Encrypt(toEncrypt, strPassword);
         }
         #endregion
 
@@ -107,9 +102,7 @@ namespace Welsara.Cryptographer
             Byte[] toEncrypt = ASCIIEncoding.UTF8.GetBytes(dataToEncrypt);
 
 
-            Byte[] EncryptStr = Encrypt2(toEncrypt, strPassword);
-
-            return EncryptStr;
+            return Encrypt2(toEncrypt, strPassword);
         }
         #endregion
 
@@ -119,9 +112,7 @@ namespace Welsara.Cryptographer
             Byte[] toEncrypt = ASCIIEncoding.UTF8.GetBytes(dataToEncrypt);
 
 
-            Byte[] EncryptStr = Encrypt2(toEncrypt, strPassword);
-
-            return EncryptStr;
+            return Encrypt2(toEncrypt, strPassword);
         }
         #endregion
 
@@ -150,8 +141,7 @@ namespace Welsara.Cryptographer
             int decryptedCount = cs.Read(bReturn, 0, bReturn.Length);
             ms.Close();
             cs.Close();
-            string DecryptedString = ASCIIEncoding.UTF8.GetString(bReturn, 0, decryptedCount);
-            return DecryptedString;
+            return ASCIIEncoding.UTF8.GetString(bReturn, 0, decryptedCount);
             }
             catch {}
             return "";
@@ -169,8 +159,7 @@ namespace Welsara.Cryptographer
         {
             Byte[] encryptedData = Convert.FromBase64String(encryptedText);
 
-            string decryptStr = Decrypt(encryptedData, strPassword);
-            return decryptStr;
+            return Decrypt(encryptedData, strPassword);
         }
         #endregion
 
@@ -179,8 +168,7 @@ namespace Welsara.Cryptographer
         {
             Byte[] encryptedData = Convert.FromBase64String(encryptedText);
 
-            string decryptStr = Decrypt(encryptedData, strPassword);
-            return decryptStr;
+            return Decrypt(encryptedData, strPassword);
         }
         #endregion
 

@@ -8,8 +8,8 @@ namespace Welsara.Cryptographer
     {
         static String EncryptKey  ="<RSAKeyValue><Modulus>4n6EJsx4qNFpp6h+wcPdJz8sSMMRJEVJaBQEGsOOBHKNePo/v3M94Nf89+zL5lLH7/LuRgcUfnizVIETH/z9+H/yDuM0F3fjImN3UtK1TK0ioFf0cVC9lnErbEoEjmkeQIVUJUC4c+BmqtTN6UrhFCY3R3zGp3feeGqORLjeKVc=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
         static String VerifyKey = "<RSAKeyValue><Modulus>vejFgzrAzg/wBLNmFbCoB9aZxzH1+Wh8VOAKEyBiaxutk1KYfpVSYyOGXGNzRGo9Izrf0u3qwiMLyrnLU0ZIGldhlXltSWEAeTbZIUGUxGrQYmsDfG6Q+UdLkT4TTgPMxBC6oKeGn+PXF5M34c3gFs1e5K47xYEOpvnzPVizrWc=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-        static int Step1 = 110;
-        static int Step2 = 128;
+        static int PlainBlockSize = 110;
+        static int CipherBlockSize = 128;
         #region 加密 ByteToString
         /// <summary>
         /// 加密 数据
@@ -22,22 +22,22 @@ namespace Welsara.Cryptographer
             RSACryptoServiceProvider rsacsp = new RSACryptoServiceProvider();
             rsacsp.FromXmlString(EncryptKey);
             //Encrypt bufLen should smaller than 117
-            int loopLen=dataToEncrypt.Length % Step1 == 0 ? dataToEncrypt.Length / Step1 : dataToEncrypt.Length / Step1 + 1;
-            byte[] encryptedData = new byte[loopLen * Step2];
+            int loopLen=dataToEncrypt.Length % PlainBlockSize == 0 ? dataToEncrypt.Length / PlainBlockSize : dataToEncrypt.Length / PlainBlockSize + 1;
+            byte[] encryptedData = new byte[loopLen * CipherBlockSize];
             try
             {
                 for (int i = 0; i < loopLen; i++)
                 { 
-                    byte[] blocks = new byte[Math.Min(Step1, dataToEncrypt.Length - i * Step1)]; //末块不补 0
-                    for (int j = 0; j < blocks.Length && (j + i * Step1) < dataToEncrypt.Length; j++)
+                    byte[] blocks = new byte[Math.Min(PlainBlockSize, dataToEncrypt.Length - i * PlainBlockSize)]; //末块不补 0
+                    for (int j = 0; j < blocks.Length && (j + i * PlainBlockSize) < dataToEncrypt.Length; j++)
                     {
-                        blocks[j] = dataToEncrypt[j + i * Step1];
+                        blocks[j] = dataToEncrypt[j + i * PlainBlockSize];
                     }
 
                     byte[] encryptedBlocks = rsacsp.Encrypt(blocks, false);
                     for (int k = 0; k < encryptedBlocks.Length; k++)
                     {
-                        encryptedData[k + i * Step2] = encryptedBlocks[k];
+                        encryptedData[k + i * CipherBlockSize] = encryptedBlocks[k];
                     }
                 }
             }
@@ -77,22 +77,22 @@ namespace Welsara.Cryptographer
             RSACryptoServiceProvider rsacsp = new RSACryptoServiceProvider();
             rsacsp.FromXmlString(EncryptKey);
             //Encrypt bufLen should smaller than 117
-            int loopLen = dataToEncrypt.Length % Step1 == 0 ? dataToEncrypt.Length / Step1 : dataToEncrypt.Length / Step1 + 1;
-            byte[] encryptedData = new byte[loopLen * Step2];
+            int loopLen = dataToEncrypt.Length % PlainBlockSize == 0 ? dataToEncrypt.Length / PlainBlockSize : dataToEncrypt.Length / PlainBlockSize + 1;
+            byte[] encryptedData = new byte[loopLen * CipherBlockSize];
             try
             {
                 for (int i = 0; i < loopLen; i++)
                 {
-                    byte[] blocks = new byte[Math.Min(Step1, dataToEncrypt.Length - i * Step1)]; //末块不补 0
-                    for (int j = 0; j < blocks.Length && (j + i * Step1) < dataToEncrypt.Length; j++)
+                    byte[] blocks = new byte[Math.Min(PlainBlockSize, dataToEncrypt.Length - i * PlainBlockSize)]; //末块不补 0
+                    for (int j = 0; j < blocks.Length && (j + i * PlainBlockSize) < dataToEncrypt.Length; j++)
                     {
-                        blocks[j] = dataToEncrypt[j + i * Step1];
+                        blocks[j] = dataToEncrypt[j + i * PlainBlockSize];
                     }
 
                     byte[] encryptedBlocks = rsacsp.Encrypt(blocks, false);
                     for (int k = 0; k < encryptedBlocks.Length; k++)
                     {
-                        encryptedData[k + i * Step2] = encryptedBlocks[k];
+                        encryptedData[k + i * CipherBlockSize] = encryptedBlocks[k];
                     }
                 }
 
@@ -131,27 +131,27 @@ namespace Welsara.Cryptographer
         {
             RSACryptoServiceProvider rsacsp = new RSACryptoServiceProvider();
             rsacsp.FromXmlString(DecryptKey);
-            if ((encryptedData.Length % Step2) != 0)
+            if ((encryptedData.Length % CipherBlockSize) != 0)
             {
                 return null;
             }
-            int loopLen = encryptedData.Length / Step2;
-            byte[] decryptedData = new byte[loopLen * Step1];
-            int len = 0; //实际解出的字节数（末块可短于 Step1）
+            int loopLen = encryptedData.Length / CipherBlockSize;
+            byte[] decryptedData = new byte[loopLen * PlainBlockSize];
+            int len = 0; //实际解出的字节数（末块可短于 PlainBlockSize）
             for (int i = 0; i < loopLen; i++)
             {
-                byte[] blocks = new byte[Step2];
+                byte[] blocks = new byte[CipherBlockSize];
                 for (int j = 0; j < blocks.Length; j++)
                 {
-                    blocks[j] = encryptedData[j + i * Step2];
+                    blocks[j] = encryptedData[j + i * CipherBlockSize];
                 }
 
                 byte[] decryptedBlocks = rsacsp.Decrypt(blocks, false);
                 for (int k = 0; k < decryptedBlocks.Length; k++)
                 {
-                    decryptedData[k + i * Step1] = decryptedBlocks[k];
+                    decryptedData[k + i * PlainBlockSize] = decryptedBlocks[k];
                 }
-                len = i * Step1 + decryptedBlocks.Length;
+                len = i * PlainBlockSize + decryptedBlocks.Length;
 
             }
 
@@ -186,27 +186,27 @@ namespace Welsara.Cryptographer
         {
             RSACryptoServiceProvider rsacsp = new RSACryptoServiceProvider();
             rsacsp.FromXmlString(DecryptKey);
-            if ((encryptedData.Length % Step2) != 0)
+            if ((encryptedData.Length % CipherBlockSize) != 0)
             {
                 return null;
             }
-            int loopLen = encryptedData.Length / Step2;
-            byte[] decryptedData = new byte[loopLen * Step1];
-            int len = 0; //实际解出的字节数（末块可短于 Step1）
+            int loopLen = encryptedData.Length / CipherBlockSize;
+            byte[] decryptedData = new byte[loopLen * PlainBlockSize];
+            int len = 0; //实际解出的字节数（末块可短于 PlainBlockSize）
             for (int i = 0; i < loopLen; i++)
             {
-                byte[] blocks = new byte[Step2];
+                byte[] blocks = new byte[CipherBlockSize];
                 for (int j = 0; j < blocks.Length; j++)
                 {
-                    blocks[j] = encryptedData[j + i * Step2];
+                    blocks[j] = encryptedData[j + i * CipherBlockSize];
                 }
 
                 byte[] decryptedBlocks = rsacsp.Decrypt(blocks, false);
                 for (int k = 0; k < decryptedBlocks.Length; k++)
                 {
-                    decryptedData[k + i * Step1] = decryptedBlocks[k];
+                    decryptedData[k + i * PlainBlockSize] = decryptedBlocks[k];
                 }
-                len = i * Step1 + decryptedBlocks.Length;
+                len = i * PlainBlockSize + decryptedBlocks.Length;
 
             }
 
