@@ -160,13 +160,13 @@ namespace schoolUpdateSubPlate
          
             try
             {
-                string szFiePath = PathApplicationPhyFull + "Sys\\LccUpdateLog.config";
-                if (File.Exists(szFiePath))
+                string szFilePath = PathApplicationPhyFull + "Sys\\LccUpdateLog.config";
+                if (File.Exists(szFilePath))
                 {
                     XmlDocument xdx = new XmlDocument();
-                    xdx.Load(szFiePath);
+                    xdx.Load(szFilePath);
                     xdx.DocumentElement.InsertBefore(xdx.ImportNode(xd.DocumentElement, false), xdx.DocumentElement.FirstChild);
-                    xdx.Save(szFiePath);
+                    xdx.Save(szFilePath);
                 }
                 else
                 {
@@ -174,7 +174,7 @@ namespace schoolUpdateSubPlate
                     xdx.LoadXml("<Welsara/>");
                     xdx.DocumentElement.AppendChild(xdx.ImportNode(xd.DocumentElement, false)); 
 
-                    xdx.Save(szFiePath);
+                    xdx.Save(szFilePath);
                 }
                 return true;
             }
@@ -258,14 +258,14 @@ namespace schoolUpdateSubPlate
         /// </summary>
         internal static string LastUpdateLog_Get(int SubPlate_ID)
         {
-            string szFiePath = PathApplicationPhyFull + "Sys\\LccUpdateLog.config";
+            string szFilePath = PathApplicationPhyFull + "Sys\\LccUpdateLog.config";
 
-            if (File.Exists(szFiePath))
+            if (File.Exists(szFilePath))
             {
                 try
                 {
                     XmlDocument xdx = new XmlDocument();
-                    xdx.Load(szFiePath);
+                    xdx.Load(szFilePath);
                     XmlNode xn = xdx.DocumentElement.SelectSingleNode("/Welsara/Log[@SubPlate_ID=" + SubPlate_ID + "]");
                     if (xn != null)
                     {

@@ -74,8 +74,8 @@ namespace schoolUpdateSubPlate.Sys
 
         protected void lbnGet_Click(object sender, EventArgs e)
         {
-            string s="";
-            if (LccMethod.Licence_Get(out s))
+            string sErrorMsg="";
+            if (LccMethod.Licence_Get(out sErrorMsg))
             {
                 LccMethod.LccCache.ClearCache();
                 Random r = new Random();
@@ -83,7 +83,7 @@ namespace schoolUpdateSubPlate.Sys
             }
             else
             {
-                lbGetMsg.Text = s;
+                lbGetMsg.Text = sErrorMsg;
                 lbGetMsg.ForeColor = System.Drawing.Color.Red;
             }
         }

@@ -70,8 +70,8 @@ namespace schoolUpdateSubPlate.Sys
                 {
                     imgReg.Src = "images/0_03.jpg";
                     aReg.HRef = "LccReg.aspx?RD=" + RD;
-                    int i = LccMethod.RegErrorID;
-                    if (i == 0)
+                    int regErrorID = LccMethod.RegErrorID;
+                    if (regErrorID == 0)
                     {
                         lbUnitFullName2.Text = LccMethod.SetupUnitFullName;
                         lbSN2.Text = LccMethod.SN;
@@ -115,7 +115,7 @@ namespace schoolUpdateSubPlate.Sys
                     }
                     else
                     {
-                        if (i != 1) lbErrorMsg.Text = LccMethod.RegErrorMsg;
+                        if (regErrorID != 1) lbErrorMsg.Text = LccMethod.RegErrorMsg;
                     }
                 }
             }

@@ -17,7 +17,7 @@ namespace schoolUpdateSubPlate.Sys
         protected void imgLogin_Click(object sender, EventArgs e)
         {
             string szUserName = this.tbLoginID2.Value.Trim();
-            string szPassword = this.tbPassword2.Value.Trim(); ;
+            string szPassword = this.tbPassword2.Value.Trim();
             string szMessage = "";
 
             if (LccMethod.AssignUser_Login(szUserName, szPassword, out szMessage))

@@ -65,15 +65,15 @@ namespace schoolUpdateSubPlate.Sys
         {
             string sSN=tbSN1.Value.Trim() + "-" + tbSN2.Value.Trim() + "-" + tbSN3.Value.Trim() + "-" + tbSN4.Value.Trim() + "-" + tbSN5.Value.Trim();
             XmlDocument xd = LccMethod.SN_Check(sSN);
-            string s0 = xd.DocumentElement.GetAttribute("ErrorID");
-            if (s0.Length <= 0)
+            string sErrorID = xd.DocumentElement.GetAttribute("ErrorID");
+            if (sErrorID.Length <= 0)
             {
                 lbCheckMsg.Text = "序列号检测失败！";
                 lbCheckMsg.ForeColor = System.Drawing.Color.Red;
             }
             else
             {
-                if (int.Parse(s0) > 0)
+                if (int.Parse(sErrorID) > 0)
                 {
                     lbCheckMsg.Text = xd.DocumentElement.GetAttribute("ErrorMsg");
                     lbCheckMsg.ForeColor = System.Drawing.Color.Red;
@@ -112,11 +112,11 @@ namespace schoolUpdateSubPlate.Sys
         protected void lbnReg_Click(object sender, EventArgs e)
         {
             string sSN = tbSN1.Value.Trim() + "-" + tbSN2.Value.Trim() + "-" + tbSN3.Value.Trim() + "-" + tbSN4.Value.Trim() + "-" + tbSN5.Value.Trim();
-            string s1 = tbUnitName.Value.Trim();
-            string s2 = tbUnitFullName.Value.Trim();
+            string sUnitName = tbUnitName.Value.Trim();
+            string sUnitFullName = tbUnitFullName.Value.Trim();
             string sErrorMsg = "";
 
-            if (!LccMethod.HardInfo_Reg(sSN, s1, s2, out sErrorMsg))
+            if (!LccMethod.HardInfo_Reg(sSN, sUnitName, sUnitFullName, out sErrorMsg))
             {
                 lbRegMsg.Text = sErrorMsg;
                 lbRegMsg.ForeColor = System.Drawing.Color.Red;

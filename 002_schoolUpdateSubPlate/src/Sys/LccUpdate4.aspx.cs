@@ -41,8 +41,8 @@ namespace schoolUpdateSubPlate.Sys
         protected void lbnUpdate4_Click(object sender, EventArgs e)
         {
             string sErrorMsg = "";
-            string s = ToolMethod.WebSitePath + "\\web.config";
-            if (!File.Exists(s))
+            string sConfigFile = ToolMethod.WebSitePath + "\\web.config";
+            if (!File.Exists(sConfigFile))
             {
                 sErrorMsg = "根目录下web.config不存在！";
             }
@@ -52,7 +52,7 @@ namespace schoolUpdateSubPlate.Sys
                 {
                     XmlDocument xd = new XmlDocument();
                     xd.XmlResolver = null;
-                    xd.Load(s);
+                    xd.Load(sConfigFile);
                     if (xd.DocumentElement.LocalName != "configuration")
                     {
                         sErrorMsg = "web.config文件应该以configuration为根节点！";
@@ -81,7 +81,7 @@ namespace schoolUpdateSubPlate.Sys
                                 }
                             }
 
-                            xd.Save(s);
+                            xd.Save(sConfigFile);
                         }
                     }
                 }

@@ -30,31 +30,31 @@ namespace schoolUpdateSubPlate.Sys
         {
             if (Request.QueryString["BD"] != null)
             {
-                BackUpDirectory = Request.QueryString["BD"].ToString();
+                BackUpDirectory = Request.QueryString["BD"];
             }
-            string[] s=Server.MapPath("../").Split(new char[]{'\\','/'});
-            for(int i=0;i<s.Length-2;i++)
+            string[] pathParts=Server.MapPath("../").Split(new char[]{'\\','/'});
+            for(int i=0;i<pathParts.Length-2;i++)
             {
-                BackUpPath += s[i] + "\\";
+                BackUpPath += pathParts[i] + "\\";
             }
             BackUpPath += "BackUp\\";
 
-            int isTrue=-1;
+            int dirSuffix=-1;
             if(IsUnderBase(BackUpPath, BackUpPath + BackUpDirectory + "\\") && Directory.Exists(BackUpPath + BackUpDirectory + "\\"))
             {
-                isTrue=0;
+                dirSuffix=0;
                 BackUpPath+=BackUpDirectory + "\\";
             }
             else  //判断是否存在备份目录 .1
             {
-                string s2=BackUpDirectory.Substring(0, Math.Max(0, BackUpDirectory.Length - 2)) + ".1";
-                if (IsUnderBase(BackUpPath, BackUpPath + s2 + "\\") && Directory.Exists(BackUpPath + s2 + "\\"))
+                string runningDir=BackUpDirectory.Substring(0, Math.Max(0, BackUpDirectory.Length - 2)) + ".1";
+                if (IsUnderBase(BackUpPath, BackUpPath + runningDir + "\\") && Directory.Exists(BackUpPath + runningDir + "\\"))
                 {
-                    isTrue=1;
-                    BackUpPath+=s2 + "\\";
+                    dirSuffix=1;
+                    BackUpPath+=runningDir + "\\";
                 }
             }
-            if (isTrue >= 0)
+            if (dirSuffix >= 0)
             {
                 DownInfo();
                 UnZipInfo();
@@ -74,22 +74,22 @@ namespace schoolUpdateSubPlate.Sys
         /// </summary>
         private void DownInfo()
         {
-            string s = "";
-            string s2 = BackUpPath + "DownLog.txt";
-            if (File.Exists(s2))
+            string info = "";
+            string logFile = BackUpPath + "DownLog.txt";
+            if (File.Exists(logFile))
             {
-                using (FileStream file = new FileStream(s2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (FileStream file = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     StreamReader sr = new StreamReader(file);
-                    s = sr.ReadToEnd();
+                    info = sr.ReadToEnd();
                     sr.Close();
                 }
             }
             else
             {
-                s = "正在下载...";
+                info = "正在下载...";
             }
-            lbDown.Text = s;
+            lbDown.Text = info;
         }
 
         /// <summary>
@@ -97,52 +97,52 @@ namespace schoolUpdateSubPlate.Sys
         /// </summary>
         private void UnZipInfo()
         {
-            string s = BackUpPath + "UnZipLog.txt";
-            if (File.Exists(s))
+            string logFile = BackUpPath + "UnZipLog.txt";
+            if (File.Exists(logFile))
             {
-                int count1 = 0;
-                int count2 = 0;
-                int count3 = 0;
+                int failCount = 0;
+                int warnCount = 0;
+                int fileCount = 0;
                 int countAll = 0;
-                bool fInfo = false;
-                string s2 = "";
-                using (FileStream file = new FileStream(s, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                bool isFinished = false;
+                string info = "";
+                using (FileStream file = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     StreamReader sr = new StreamReader(file);
                     while (!sr.EndOfStream)
                     {
-                        string sT = sr.ReadLine();
-                        if (sT.StartsWith("AllCount="))  //解压完成标记
+                        string line = sr.ReadLine();
+                        if (line.StartsWith("AllCount="))  //解压完成标记
                         {
-                            fInfo = true;
-                            int.TryParse(sT.Substring(9), out countAll);
+                            isFinished = true;
+                            int.TryParse(line.Substring(9), out countAll);
                         }
                         else
                         {
-                            if ((sT.StartsWith("1") || sT.StartsWith("0")) && sT.Length>3)
+                            if ((line.StartsWith("1") || line.StartsWith("0")) && line.Length>3)
                             {
-                                if (sT.Substring(2,1)=="1")   //失败
+                                if (line.Substring(2,1)=="1")   //失败
                                 {
-                                    count1++;
-                                    s2 += "" + "错误" + count1 + "." + sT.Substring(3) + "<br/>";
+                                    failCount++;
+                                    info += "错误" + failCount + "." + line.Substring(3) + "<br/>";
                                 }
-                                else if (sT.Substring(0,1)=="1" || sT.Substring(1,1)=="2")  //警告
+                                else if (line.Substring(0,1)=="1" || line.Substring(1,1)=="2")  //警告
                                 {
-                                    count2++;
-                                    s2 += "警告" + count2 + "." + sT.Substring(3) + "(" + (sT.Substring(0, 1)=="1" ? "覆盖.org文件" : "旧文件覆盖新文件") + ")<br/>";
+                                    warnCount++;
+                                    info += "警告" + warnCount + "." + line.Substring(3) + "(" + (line.Substring(0, 1)=="1" ? "覆盖.org文件" : "旧文件覆盖新文件") + ")<br/>";
                                 }
-                                count3++;
+                                fileCount++;
                             }
                             else
                             {
-                                s2 += sT + "<br/>";
+                                info += line + "<br/>";
                             }
                         }
                     }
                     sr.Close();
                 }
-                s2 = (fInfo ? "共" + countAll + "个文件，" : "") + "已解压" + count3 + "个文件，其中失败" + count1 + "个，警告" + count2 + "个<br/>" + s2;
-                lbUnZip.Text = s2;
+                info = (isFinished ? "共" + countAll + "个文件，" : "") + "已解压" + fileCount + "个文件，其中失败" + failCount + "个，警告" + warnCount + "个<br/>" + info;
+                lbUnZip.Text = info;
             }
             else
             {
@@ -155,20 +155,20 @@ namespace schoolUpdateSubPlate.Sys
         /// </summary>
         private void BakInfo()
         {
-            string s = "";
-            string[] s2=new string[]{"","2","3","4","5","m"};
-            for (int i = 0; i < s2.Length; i++)
+            string info = "";
+            string[] dbTags=new string[]{"","2","3","4","5","m"};
+            for (int i = 0; i < dbTags.Length; i++)
             {
-                string ss=BackUpPath + "BakLog" + s2[i] + ".txt";
+                string logFile=BackUpPath + "BakLog" + dbTags[i] + ".txt";
                 try
                 {
-                    s += "数据库(" + ((i == 0) ? "1" : s2[i]) + ")备份完成<br/>" + Txt2Html(File.ReadAllText(ss, Encoding.Default)).Replace("---", "") + "<br/>--------------------<br/>";
+                    info += "数据库(" + ((i == 0) ? "1" : dbTags[i]) + ")备份完成<br/>" + Txt2Html(File.ReadAllText(logFile, Encoding.Default)).Replace("---", "") + "<br/>--------------------<br/>";
                 }
                 catch { }
             }
-            if (s.Length <= 0) s = "等待数据库备份中...";
-            else s = s.Substring(0, s.Length - 30);
-            lbBak.Text = s;
+            if (info.Length <= 0) info = "等待数据库备份中...";
+            else info = info.Substring(0, info.Length - 30);
+            lbBak.Text = info;
         }
 
         /// <summary>
@@ -176,47 +176,47 @@ namespace schoolUpdateSubPlate.Sys
         /// </summary>
         private void SqlInfo()
         {
-            string s="";
-            string[] s2 = new string[] { "", "2", "3", "4", "5", "m" };
-            for (int i = 0; i < s2.Length; i++)
+            string info="";
+            string[] dbTags = new string[] { "", "2", "3", "4", "5", "m" };
+            for (int i = 0; i < dbTags.Length; i++)
             {
-                string s4="";
-                string[] s3=Directory.GetFiles(BackUpPath, "*" + "_SqlLog" + s2[i] + ".txt");
-                for(int j=0;j<s3.Length;j++)
+                string dbInfo="";
+                string[] logFiles=Directory.GetFiles(BackUpPath, "*_SqlLog" + dbTags[i] + ".txt");
+                for(int j=0;j<logFiles.Length;j++)
                 {
-                    string s5 = Path.GetFileNameWithoutExtension(s3[j]);
-                    s5 = s5.Substring(0, s5.LastIndexOf('_'));
-                    s4 += "<br/>" + s5 + "<br/>";
-                    using (FileStream file = new FileStream(s3[j], FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    string scriptName = Path.GetFileNameWithoutExtension(logFiles[j]);
+                    scriptName = scriptName.Substring(0, scriptName.LastIndexOf('_'));
+                    dbInfo += "<br/>" + scriptName + "<br/>";
+                    using (FileStream file = new FileStream(logFiles[j], FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         StreamReader sr = new StreamReader(file, Encoding.Default);
-                        s4+=Txt2Html(sr.ReadToEnd()).Replace("<br/><br/>", "<br/>");
+                        dbInfo+=Txt2Html(sr.ReadToEnd()).Replace("<br/><br/>", "<br/>");
                         sr.Close();
                     }
                 }
-                string s5T = BackUpPath + "SqlLog" + s2[i] + ".txt";
-                if (File.Exists(s5T))
+                string sqlLogFile = BackUpPath + "SqlLog" + dbTags[i] + ".txt";
+                if (File.Exists(sqlLogFile))
                 {
-                    using (FileStream file = new FileStream(s5T, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (FileStream file = new FileStream(sqlLogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         StreamReader sr = new StreamReader(file);
-                        s4 = "数据库(" + ((i == 0) ? "1" : s2[i]) + ")脚本执行完成，" + sr.ReadToEnd() + s4;
+                        dbInfo = "数据库(" + ((i == 0) ? "1" : dbTags[i]) + ")脚本执行完成，" + sr.ReadToEnd() + dbInfo;
                         sr.Close();
                     }
                 }
                 else
                 {
-                    if (s4.Length > 0)
+                    if (dbInfo.Length > 0)
                     {
-                        s4 = "数据库(" + ((i == 0) ? "1" : s2[i]) + ")脚本执行中..." + s4;
+                        dbInfo = "数据库(" + ((i == 0) ? "1" : dbTags[i]) + ")脚本执行中..." + dbInfo;
                     }
                 }
-                if (s4.Length > 0) s +=s4+ "<br/><br/>------------------------------<br/><br/>";
+                if (dbInfo.Length > 0) info +=dbInfo+ "<br/><br/>------------------------------<br/><br/>";
             }
 
-            if (s.Length <= 0) s = "等待脚本执行中...";
-            else s = s.Substring(0, s.Length - 50);
-            lbSql.Text = s;
+            if (info.Length <= 0) info = "等待脚本执行中...";
+            else info = info.Substring(0, info.Length - 50);
+            lbSql.Text = info;
         }
 
         /// <summary>
@@ -224,29 +224,29 @@ namespace schoolUpdateSubPlate.Sys
         /// </summary>
         private void ClearInfo()
         {
-            string s = "";
-            string s2 = BackUpPath + "ClearLog.txt";
-            if (File.Exists(s2))
+            string info = "";
+            string logFile = BackUpPath + "ClearLog.txt";
+            if (File.Exists(logFile))
             {
                 if (lbBak.Text == "等待数据库备份中...") lbBak.Text = "没有需要备份的数据库";
                 if (lbSql.Text == "等待脚本执行中...") lbSql.Text = "没有需要执行的脚本";
 
-                using (FileStream file = new FileStream(s2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (FileStream file = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     StreamReader sr = new StreamReader(file);
-                    s = sr.ReadToEnd().Replace("\r\n","").Replace("\n","");
+                    info = sr.ReadToEnd().Replace("\r\n","").Replace("\n","");
                     sr.Close();
                 }
-                if (s.Length > 0) s = Txt2Html(s);
-                else s = "文件整理完成";
+                if (info.Length > 0) info = Txt2Html(info);
+                else info = "文件整理完成";
 
                 hdIsOver.Value = "1";
             }
             else
             {
-                s = "等待文件整理中...";
+                info = "等待文件整理中...";
             }
-            lbClear.Text = s;
+            lbClear.Text = info;
         }
 
         /// <summary>
