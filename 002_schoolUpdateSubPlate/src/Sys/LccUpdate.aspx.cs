@@ -58,10 +58,10 @@ namespace schoolUpdateSubPlate.Sys
             {
                 if (xnl[i].Attributes["SubPlate_ID"].Value != "1" && xnl[i].Attributes["SubPlate_ID"].Value != "2")//去除基础平台和安全升级
                 {
-                    ListItem o = new ListItem();
-                    o.Text = xnl[i].Attributes["SubPlate_ID"].Value + "." + xnl[i].Attributes["SubPlateName"].Value;
-                    o.Value = xnl[i].Attributes["SubPlate_ID"].Value;
-                    ddlSubPlate.Items.Add(o);
+                    ListItem item = new ListItem();
+                    item.Text = xnl[i].Attributes["SubPlate_ID"].Value + "." + xnl[i].Attributes["SubPlateName"].Value;
+                    item.Value = xnl[i].Attributes["SubPlate_ID"].Value;
+                    ddlSubPlate.Items.Add(item);
                 }
             }
         }
