@@ -14,9 +14,9 @@ if [ -f "$state/service.lock" ]; then
 fi
 [ "${1:-}" = stop ] && exit 0
 [ "${1:-}" = start ] || { echo "usage: $0 start|stop [root]"; exit 2; }
-[ -f 006_UpdateByTimer/bin/Debug/UpdateByTimer.exe ] || dotnet build LccUpdate.slnx -nologo -v q
+[ -f UpdateByTimer/bin/Debug/UpdateByTimer.exe ] || dotnet build LccUpdate.slnx -nologo -v q
 mkdir -p "$exe" "$root/BackUp"
-cp 006_UpdateByTimer/bin/Debug/*.exe 006_UpdateByTimer/bin/Debug/*.dll 006_UpdateByTimer/bin/Debug/UpdateByTimer.exe.config "$exe/"
+cp UpdateByTimer/bin/Debug/*.exe UpdateByTimer/bin/Debug/*.dll UpdateByTimer/bin/Debug/UpdateByTimer.exe.config "$exe/"
 sed -i "s#127.0.0.1:18080#127.0.0.1:${VENDOR_PORT:-18080}#" "$exe/UpdateByTimer.exe.config"
 MONO_IOMAP=all mono-service -l:"$state/service.lock" -d:"$exe" -m:UpdateByTimer "$exe/UpdateByTimer.exe" > "$state/service.log" 2>&1
 echo "update service running from $exe (log: $exe/UpdateLog)"

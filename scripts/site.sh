@@ -28,11 +28,11 @@ stop
 # 安装根目录：<root>/web.config；<root>/WebSite；<root>/BackUp；<root>/Exec
 site="$root/WebSite"
 mkdir -p "$state" "$site/bin" "$site/BasePlate/#system#" "$root/BackUp" "$root/Exec/SQLCMD/x64"
-[ -f "$root/web.config" ] || cp 002_schoolUpdateSubPlate/root/web.config "$root/web.config"
-cp 002_schoolUpdateSubPlate/src/Web.config 003_BaseGlobal/src/Global.asax "$site/"
-cp -r 003_BaseGlobal/src/GTool "$site/"
-mkdir -p "$site/Sys" && cp -r 002_schoolUpdateSubPlate/src/Sys/*.aspx 002_schoolUpdateSubPlate/src/Sys/*.xslt 002_schoolUpdateSubPlate/src/Sys/*.css 002_schoolUpdateSubPlate/src/Sys/images "$site/Sys/"
-cp 002_schoolUpdateSubPlate/bin/Debug/*.dll 003_BaseGlobal/bin/Debug/BaseGlobal.dll stubs/BasePlate/bin/Debug/BasePlate.dll "$site/bin/"
+[ -f "$root/web.config" ] || cp schoolUpdateSubPlate/root/web.config "$root/web.config"
+cp schoolUpdateSubPlate/src/Web.config BaseGlobal/src/Global.asax "$site/"
+cp -r BaseGlobal/src/GTool "$site/"
+mkdir -p "$site/Sys" && cp -r schoolUpdateSubPlate/src/Sys/*.aspx schoolUpdateSubPlate/src/Sys/*.xslt schoolUpdateSubPlate/src/Sys/*.css schoolUpdateSubPlate/src/Sys/images "$site/Sys/"
+cp schoolUpdateSubPlate/bin/Debug/*.dll BaseGlobal/bin/Debug/BaseGlobal.dll stubs/BasePlate/bin/Debug/BasePlate.dll "$site/bin/"
 sed -i "s/127.0.0.1,14330/127.0.0.1,$SQL_PORT/g; s#127.0.0.1:18080#127.0.0.1:$VENDOR_PORT#" "$site/Web.config"
 cp stubs/SqlCmd/bin/Debug/SQLCMD.exe "$root/Exec/SQLCMD/x64/SQLCMD.EXE"
 

@@ -89,7 +89,7 @@ namespace Tests
             Assert.Equal(2, xd.SelectNodes("/Welsara/Module").Count);
             // 页面的 XSLT 列出板块与模块
             XslCompiledTransform xslt = new XslCompiledTransform();
-            xslt.Load(Path.Combine(SiteTests.Source, "002_schoolUpdateSubPlate/src/Sys/SubPlateDetail.xslt"), XsltSettings.Default, new XmlUrlResolver());
+            xslt.Load(Path.Combine(SiteTests.Source, "schoolUpdateSubPlate/src/Sys/SubPlateDetail.xslt"), XsltSettings.Default, new XmlUrlResolver());
             StringWriter sw = new StringWriter();
             XmlWriterSettings ws = xslt.OutputSettings.Clone();
             ws.ConformanceLevel = ConformanceLevel.Fragment;

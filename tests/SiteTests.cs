@@ -163,7 +163,7 @@ namespace Tests
             }
             finally
             {
-                File.Copy(Path.Combine(Source, "002_schoolUpdateSubPlate/root/web.config"), config, true);
+                File.Copy(Path.Combine(Source, "schoolUpdateSubPlate/root/web.config"), config, true);
             }
         }
 
