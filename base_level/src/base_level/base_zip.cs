@@ -260,9 +260,9 @@ namespace base_level
       // Overwrites rather than appends, so each call to Extract replaces the previous log.
       if (backupDir.Length>0)
       {
-        StreamWriter sr = new StreamWriter(backupDir+"UnZipLog.txt",false);
-        sr.WriteLine(sb.ToString());
-        sr.Close();
+        StreamWriter swLog = new StreamWriter(backupDir+"UnZipLog.txt",false);
+        swLog.WriteLine(sb.ToString());
+        swLog.Close();
       }
 
       bool bReturn=zipFile.Count>0 && FailCount==0;

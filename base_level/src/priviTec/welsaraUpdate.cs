@@ -42,7 +42,7 @@ namespace priviTec
                     if (extension.CompareTo(".zip") != 0)
                         continue;
 
-                    package onePackage = default(package);
+                    package onePackage = new package();
                     onePackage.fileName = fileInfo[i].Name;
                     updatePackagesList.Add(onePackage);
                 } //end for
@@ -69,7 +69,7 @@ namespace priviTec
                 //读取文件顺序name到List
                 while (!reader.EndOfStream)
                 {
-                    updateSequence oneUpdateSequence = default(updateSequence);
+                    updateSequence oneUpdateSequence = new updateSequence();
                     oneUpdateSequence.sequenceName = reader.ReadLine();
                     updateSequenceList.Add(oneUpdateSequence);
                 }//end while
