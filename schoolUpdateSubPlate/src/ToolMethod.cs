@@ -185,6 +185,16 @@ namespace schoolUpdateSubPlate
         }
         #endregion
 
+        /// <summary>
+        /// 取得更新任务目录，任务名跳出 BackUp 时返回 null
+        /// </summary>
+        internal static string BackupDir_Get(string szBD)
+        {
+            string szBase = System.IO.Path.GetFullPath(WebSitePath + "\\BackUp\\");
+            string szDir = System.IO.Path.GetFullPath(szBase + szBD + "\\");
+            return szDir.StartsWith(szBase, StringComparison.OrdinalIgnoreCase) ? szDir : null;
+        }
+
 
         /// <summary>
         /// 取得平台可更新版本

@@ -71,7 +71,7 @@ namespace schoolUpdateSubPlate.Sys
             string szBaseName = ddlVersion.SelectedItem.Text;
             szBaseName = szBaseName.Substring(szBaseName.IndexOf('.') + 1, szBaseName.LastIndexOf('(') - szBaseName.IndexOf('.') - 1);
 
-            string szDir = BackupDir_Get(hdBD.Value);
+            string szDir = ToolMethod.BackupDir_Get(hdBD.Value);
             if (szDir == null)
             {
                 hdState.Value = "0";
@@ -84,13 +84,6 @@ namespace schoolUpdateSubPlate.Sys
 
             hdState.Value = "1";
 
-        }
-
-        private static string BackupDir_Get(string szBD)
-        {
-            string szBase = System.IO.Path.GetFullPath(ToolMethod.WebSitePath + "\\BackUp\\");
-            string szDir = System.IO.Path.GetFullPath(szBase + szBD + "\\");
-            return szDir.StartsWith(szBase, StringComparison.OrdinalIgnoreCase) ? szDir : null;
         }
 
         protected void lbnLogout_Click(object sender, EventArgs e)
